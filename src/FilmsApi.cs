@@ -90,3 +90,6 @@ internal sealed class FilmsApi
         response.EnsureSuccessStatusCode();
     }
 }
+
+/// <summary>The server no longer accepts the session token; the user has to sign in again.</summary>
+internal sealed class AccountSessionExpired() : IOException("Сеанс истёк. Войдите снова.");

@@ -21,7 +21,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Shapes;
 using System.Windows.Markup;
-using static DradeVel.Data;
+using static DradeVel.Windows.Data;
 using Image = System.Windows.Controls.Image;
 using Path = System.IO.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
