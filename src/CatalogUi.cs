@@ -12,6 +12,21 @@ internal static class CatalogUi
         File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "CatalogUiOptions.json"))
     )!.AsObject();
 
+    /// <summary>
+    /// The self-test's offline catalogue: films and series alternate, each with one release whose
+    /// magnet carries a valid info hash.
+    /// </summary>
+    internal static IEnumerable<JsonObject> Demo(int count) => Enumerable.Range(1, count).Select(n => new JsonObject
+    {
+        ["catalog_id"] = $"demo-{n}", ["title"] = $"Демо {n}", ["year"] = 2000 + n % 25, ["type"] = n % 2 == 0 ? "tv" : "movie",
+        ["rating"] = (5 + n % 5).ToString(), ["description"] = "Демонстрационная карточка для самопроверки.",
+        ["torrents"] = new JsonArray(new JsonObject
+        {
+            ["name"] = $"Демо {n} 1080p", ["size"] = "1.4 ГБ", ["seeders"] = n % 12, ["quality"] = 1080, ["language"] = "ru",
+            ["catalog_id"] = $"demo-{n}", ["magnet"] = $"magnet:?xt=urn:btih:{n:x40}&dn=demo-{n}"
+        })
+    });
+
     internal static IEnumerable<JsonObject> Rows(string key) => Options[key]!.AsArray().OfType<JsonObject>();
     internal static bool Rotates(string section) => section is "movies" or "series" or "animation" or "animationtv" or "shows";
     /// <summary>

@@ -147,6 +147,12 @@ internal static class Data
         return "—";
     }
     /// <summary>
+    /// A whole number gets thousands separators ("1,234", which the release rows parse back);
+    /// anything else is shown as it is.
+    /// </summary>
+    public static string Format(JsonObject? node, string name) => long.TryParse(Text(node, name), NumberStyles.Integer,
+        CultureInfo.InvariantCulture, out long value) ? value.ToString("#,0", CultureInfo.InvariantCulture) : Text(node, name);
+    /// <summary>
     /// Negative times are shown as zero.
     /// </summary>
     public static string Clock(long ms) => TimeSpan.FromMilliseconds(Math.Max(0, ms)).ToString(@"hh\:mm\:ss");

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace DradeVel.Windows;
 
@@ -24,6 +25,26 @@ public partial class MainWindow
         }
         var settingsPanel = Column(8);
         root.Children.Add(Scroll(settingsPanel));
+        // A choice saves at once and rebuilds the tab, so options that depend on it (the preload
+        // cap follows the cache) are offered anew; numbers stay numbers in settings.json.
+        void Choice<T>(string label, string key, object fallback, T[] values) where T : notnull
+        {
+            var options = values.Select(x => x as MainWindow.Choice ?? new MainWindow.Choice(x.ToString()!, x.ToString()!)).ToArray();
+            var combo = Choices(options, Data.Text(settings, key, fallback.ToString()!));
+            combo.SelectionChanged += (_, _) =>
+            {
+                settings[key] = fallback is int ? int.Parse(Selected(combo)) : Selected(combo);
+                Data.Save("settings.json", settings);
+                ShowSettings(tab);
+            };
+            Field(settingsPanel, label, combo);
+        }
+        void Switch(string label, string key, bool fallback)
+        {
+            var check = new CheckBox { Content = label, Foreground = Brushes.WhiteSmoke, Margin = new Thickness(4, 9, 0, 1), IsChecked = Data.Text(settings, key, fallback ? "true" : "false") == "true" };
+            check.Click += (_, _) => { settings[key] = check.IsChecked == true; Data.Save("settings.json", settings); };
+            settingsPanel.Children.Add(check);
+        }
         if (tab == "Воспроизведение")
         {
             // Memory budget in MB is a quarter of the memory available to the GC, never below 64.
@@ -61,7 +82,7 @@ public partial class MainWindow
         else if (tab == "Интерфейс")
         {
             Choice("Профиль устройства", "device_profile", "auto", [new Choice("auto", "Авто"), new Choice("light", "Лёгкий"), new Choice("normal", "Обычный")]);
-            Choice("Стартовый экран", "start_screen", "new", [new Choice("last", "Последний открытый"), .. Categories.Select(x => new Choice(x.Key, x.Title)), new Choice("favorite", "Избранное"), new Choice("history", "История")]);
+            Choice("Стартовый экран", "start_screen", "new", [new Choice("last", "Последний открытый"), .. Categories.Select(x => new Choice(x.Id, x.Title)), new Choice("favorite", "Избранное"), new Choice("history", "История")]);
             Switch("Показывать оценки на постерах", "ratings", true);
             settingsPanel.Children.Add(Button("Анимации интерфейса", () => ShowSettings("Анимации")));
         }
@@ -77,14 +98,13 @@ public partial class MainWindow
             settingsPanel.Children.Add(updateStatus);
             settingsPanel.Children.Add(Button("Диагностика", ShowDiagnostics, "network"));
             settingsPanel.Children.Add(Button("Экспорт диагностики", ExportDiagnostics));
-            settingsPanel.Children.Add(Button("Остановить движок", () => _ = engine.StopAsync(), "power"));
-            // This button appears only for the matching account, compared without regard to case.
-            // The request sends the account token as a query parameter.
-            if (library.Email.Equals("owner@mail.example", StringComparison.OrdinalIgnoreCase)) settingsPanel.Children.Add(Button("Пересобрать каталог на сервере", async () =>
+            settingsPanel.Children.Add(Button("Остановить движок", engine.Stop, "power"));
+            // This button appears only for the catalogue's admin account, the one LibraryState
+            // lets rebuild, compared without regard to case.
+            if (library.Email.Equals("catalog.admin@mail.example", StringComparison.OrdinalIgnoreCase)) settingsPanel.Children.Add(Button("Пересобрать каталог на сервере", () => Run(async () =>
             {
-                using var r = await client.PostAsync(Server.BaseUrl + "/api/refresh?pages=40&video_pages=12&release_pages=40&token=" + Uri.EscapeDataString(library.Token), null);
-                if (r.IsSuccessStatusCode) Status("Очередь каталога запущена"); else Status("Не удалось запустить обновление");
-            }, "refresh"));
+                if (await library.RebuildCatalog()) Status("Очередь каталога запущена"); else Status("Не удалось запустить обновление");
+            }), "refresh"));
         }
         // The back action leaves settings whatever tab is open.
         Page("Настройки · " + tab, root, () => ReturnFromSettings());

@@ -31,7 +31,7 @@ namespace DradeVel.Windows;
 
 public partial class MainWindow : Window
 {
-    CancellationToken Page(string title, UIElement content, Action previous, bool wide = false, bool clean = false, bool showSearch = false)
+    CancellationToken Page(string title, UIElement content, Action? previous = null, bool wide = false, bool clean = false, bool showSearch = false)
     {
         remoteUiScreen = "other"; remoteUiContent = "";
         Tools.IsEnabled = SmokeMode || library.SignedIn;
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
             catalogRequests.Remove(path);
         if (!catalogRequests.TryGetValue(path, out var request))
         {
-            request = Task.Run(() => api.GetCatalog(path));
+            request = Task.Run(() => api.Get(path, catalogLifetime.Token));
             catalogRequests[path] = request;
         }
         // Cancelling the token only abandons this wait. The shared request keeps running for other
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
                 var path = CatalogPath(id, "", 0); var name = CatalogCache(path);
                 try
                 {
-                    var data = api.GetCatalog(path); Data.Write(name, data);
+                    var data = await api.Get(path, token); Data.Save(name, data);
                     warmCatalog[name] = data;
                 }
                 catch (OperationCanceledException) { return; }
@@ -198,9 +198,17 @@ public partial class MainWindow : Window
                 {
                     case "filters": ShowFilters(); break;
                     case "details" when CardsPanel() is Panel cards && cards.Children.Count > 0 && cards.Children[0] is Button first:
-                        await OpenFilmCard((Film)first.Tag);
+                        await OpenFilmCard((JsonObject)first.DataContext);
                         break;
                 }
+                return;
+            }
+            if (section is "favorite" or "history")
+            {
+                // The library's own lists, not the catalogue server's: the gallery fills itself from
+                // the library and is refreshed in place after each sync.
+                ShowCards([], 0, "", section == "history");
+                await refreshFavorites!();
                 return;
             }
             var path = CatalogPath(section, query, 0);
@@ -210,16 +218,17 @@ public partial class MainWindow : Window
             // Warmed data in memory wins over the disk cache. Either one is shown at once and then
             // refreshed in the background.
             if (!warmCatalog.TryGetValue(name, out var result)) result = Data.Read(name);
-            if (result != null)
+            // Data.Read gives an empty object for a page never cached.
+            if (result.Count > 0)
             {
-                ShowCatalogResponse(result);
+                ShowCatalogResponse(result, FetchPage, GalleryKey());
                 try
                 {
                     var fresh = await FetchCatalog(path, token);
                     // The cache file is rewritten only when the fresh JSON differs. The fresh data
                     // is not shown now and is used on the next load.
                     if (!token.IsCancellationRequested && fresh.ToJsonString() != result.ToJsonString())
-                        Data.Write(name, fresh);
+                        Data.Save(name, fresh);
                 }
                 catch { }
                 return;
@@ -227,8 +236,8 @@ public partial class MainWindow : Window
             ShowLoading("Загружаю…");
             result = await FetchCatalog(path, token);
             if (token.IsCancellationRequested) return;
-            Data.Write(name, result);
-            ShowCatalogResponse(result);
+            Data.Save(name, result);
+            ShowCatalogResponse(result, FetchPage, GalleryKey());
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
@@ -238,10 +247,19 @@ public partial class MainWindow : Window
             Field(content, "Доступность", new TextBlock { Text = api.Ability, TextWrapping = TextWrapping.Wrap });
             content.Children.Add(SecondaryButton("Закрыть", Close));
             Page("Не удалось загрузить ленту", content, null, false, false);
-            SetStatus(error.Message);
+            Status(error.Message);
             ExceptionReporter.Report("load_catalog", error);
         }
     }
+
+    /// <summary>Further pages of the current section and query, from the given offset.</summary>
+    Task<JsonObject> FetchPage(long offset, CancellationToken token) => FetchCatalog(CatalogPath(section, query, offset), token);
+
+    /// <summary>
+    /// A retained gallery is known by its first page's path, whose last field is the offset, and
+    /// the ratings setting that its cards were drawn with.
+    /// </summary>
+    string GalleryKey() => CatalogPath(section, query, 0) + "|ratings=" + Data.Text(settings, "ratings", "true");
 
     void ShowCatalogResponse(JsonObject result, Func<long, CancellationToken, Task<JsonObject>> fetchNext = null, string galleryKey = null)
     {
@@ -260,6 +278,34 @@ public partial class MainWindow : Window
         var cardByKey = new Dictionary<string, Button>(StringComparer.Ordinal);
         var movieByKey = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var selectedCard = "";
+        // The gallery class holds what this page shares with the other version of it (posters near
+        // the viewport, refreshing in place); it works on the same panels, cards and queues.
+        var gallery = new CardGallery
+        {
+            owner = this, cards = cards, cardByKey = cardByKey, movieByKey = movieByKey, pendingArt = pendingArt,
+            history = history, selectedCard = selectedCard, fetchNext = fetchNext, galleryKey = galleryKey, next = next
+        };
+        void RequestVisibleArtwork() { if (gallery.scroll is not null) gallery.Load(); }
+        async Task RefreshKeepingView(JsonObject snapshot)
+        {
+            gallery.next = next;
+            await gallery.CatalogAsync(snapshot);
+            next = gallery.next;
+        }
+        async Task RefreshFavorites()
+        {
+            await gallery.ShowSavedAsync();
+            next = gallery.next;
+        }
+        bool RefreshCardArtwork(string key, JsonObject movie)
+        {
+            // A card whose poster address did not change keeps its image.
+            var card = cardByKey[key];
+            if (Data.Text(card.DataContext as JsonObject, "poster") == Data.Text(movie, "poster")) return false;
+            card.DataContext = movie;
+            FilmCardImage(card).Source = artwork.CachedPoster(movie);
+            return true;
+        }
         void AddCards(IEnumerable<JsonObject> values)
         {
             foreach (var value in values)
@@ -272,7 +318,7 @@ public partial class MainWindow : Window
                     new JsonObject { ["highlight_query"] = query },
                     image => { pendingArt.Add((movie, image)); RequestVisibleArtwork(); });
                 cards.Children.Add(card);
-                var key = CardKey(movie);
+                var key = Data.MovieKey(movie);
                 cardByKey[key] = card;
                 movieByKey[key] = movie;
                 // Reapply the selection border to a card rebuilt with the selected key.
@@ -356,7 +402,7 @@ public partial class MainWindow : Window
                             foreach (var value in Data.Rows(snapshot, "items"))
                             {
                                 var movie = history && KnownMovie(value) is { } known ? known : value;
-                                var key = CardKey(movie);
+                                var key = Data.MovieKey(movie);
                                 var existing = cardByKey.GetValueOrDefault(key);
                                 if (existing != null)
                                 {
@@ -387,7 +433,7 @@ public partial class MainWindow : Window
                                         foreach (var value in Data.Rows(snapshot, "items"))
                                         {
                                             var movie = history && KnownMovie(value) is { } known ? known : value;
-                                            var key = CardKey(movie);
+                                            var key = Data.MovieKey(movie);
                                             if (cardByKey.ContainsKey(key))
                                             {
                                                 movieByKey[key] = movie;
@@ -415,7 +461,24 @@ public partial class MainWindow : Window
         };
         // Each resume shows the retained scroll viewer through Page and takes a fresh view token.
         // Pages fetched under an earlier showing stop when that token is cancelled.
-        void ResumeGallery() => ct = Page("", scroll, previous);
+        (gallery.scroll, gallery.requested, gallery.pagination, gallery.emptyMessage, gallery.posterRetry, gallery.artLimit) = (scroll, requested, pagination, empty, posterRetry, artLimit);
+        (gallery.gallerySection, gallery.previous, gallery.isSearch, gallery.footer, gallery.suspendedVisible, gallery.restoreAnchor) = (gallerySection, previous, isSearch, footer, suspendedVisible, restoreAnchor);
+        void RegisterGallery()
+        {
+            remoteUiScreen = gallerySection; remoteUiLoading = false;
+            refreshVisibleArtwork = RequestVisibleArtwork;
+        }
+        void RefreshSearchSummary()
+        {
+            if (date.Length == 0) gallery.footer = $"Позиций: {cards.Children.Count}";
+            Footer.Text = gallery.footer;
+            if (isSearch) UpdateSearchFilters();
+        }
+        void ResumeGallery()
+        {
+            ct = gallery.ct = Page("", scroll, previous, false, false, isSearch);
+            RegisterGallery(); RefreshSearchSummary();
+        }
         if (galleryKey != null)
         {
             retainedGalleries[galleryKey] = ResumeGallery;
@@ -444,8 +507,8 @@ public partial class MainWindow : Window
         centered.HorizontalAlignment = HorizontalAlignment.Left;
         searchField = new() { MaxLength = 160 }; searchField.Margin = new(3); searchField.MinHeight = 36;
         AutomationProperties.SetName(searchField, "Название фильма или сериала");
-        searchField.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; PerformSearch(); } };
-        var searchButton = Button("Найти", PerformSearch, "search", true);
+        searchField.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Search(); } };
+        var searchButton = Button("Найти", Search, "search", true);
         searchButton.Width = 42; searchButton.Padding = new(4); DockPanel.SetDock(searchButton, Dock.Right);
         centered.Children.Add(searchButton); centered.Children.Add(searchField);
         SearchToolbar.Children.Add(centered);
@@ -534,8 +597,8 @@ public partial class MainWindow : Window
         Update();
         var yearScroll=Scroll(yearPanel); yearScroll.MaxHeight=150; Field(content,"Годы",yearScroll);
         var actions=Row(); actions.Margin=new(0,14,0,0);
-        var apply=Button("Применить",()=>{country=Selected(byCountry);genre=Selected(byGenre);sort=Selected(bySort);years=CatalogUi.YearValue(selected.Select(x=>(JsonNode)JsonValue.Create(x)!));settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
-        var reset=Button("Сбросить",()=>{country=genre="";genre="0";sort="popular";years="";settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
+        var apply=Button("Применить",()=>{country=Selected(byCountry);genre=Selected(byGenre);sort=Selected(bySort);settings["sort_"+section]=sort;years=CatalogUi.Years(string.Join(",",selected));settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
+        var reset=Button("Сбросить",()=>{country=genre="";genre="0";sort="popular";settings["sort_"+section]=sort;years="";settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
         var close=Button("Закрыть",()=>{section="new";SetNavigation();LoadCatalog();},null,false);
         foreach(var button in new[]{apply,reset,close}){button.Width=122;button.HorizontalContentAlignment=HorizontalAlignment.Center;button.Margin=new(4,0,8,0);actions.Children.Add(button);}
         content.Children.Add(actions);

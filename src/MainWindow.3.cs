@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                     progress.Width = 158; progress.Height = 17; progress.TextWrapping = TextWrapping.NoWrap; progress.TextTrimming = TextTrimming.CharacterEllipsis;
                     row.Children.Add(progress);
                 }
-                var button = owner.Button(Data.Text(movie, "title", ""), () => _ = owner.Open(movie), null, false); button.Padding = new Thickness(4); button.DataContext = movie; button.VerticalAlignment = VerticalAlignment.Top; button.Content = row; cards.Children.Add(button);
+                var button = owner.Button(Data.Text(movie, "title", ""), () => _ = owner.OpenFilmCard(movie), null, false); button.Padding = new Thickness(4); button.DataContext = movie; button.VerticalAlignment = VerticalAlignment.Top; button.Content = row; cards.Children.Add(button);
                 cardByKey[key] = button; movieByKey[key] = movie;
             }
         }
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             // deep-cloned so the snapshot shares no nodes with the library, and a nextOffset of -1
             // marks that there are no further pages.
             var snapshot = new JsonObject { ["items"] = new JsonArray([.. (gallerySection == "favorite" ? owner.library.Favorites : owner.library.History.Select(x => x["catalog_movie"] as JsonObject ?? x)).Select(x => x!.DeepClone())]), ["nextOffset"] = -1 };
-            return ApplySnapshotAsync(snapshot);
+            return CatalogAsync(snapshot);
         }
     }
 }

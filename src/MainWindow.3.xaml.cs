@@ -1,5 +1,4 @@
 using LibVLCSharp.Shared;
-using DradeVel.Services;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Automation;
@@ -22,11 +21,12 @@ public partial class MainWindow
         // Stopping the old player first means a previous title's progress is saved and its VLC
         // output is gone before the preparation screen appears.
         StopPlayer();
-        var early = Preparation("Подключение к пирам…", () => { back = null; }, true);
-        var early_gate = early.gate;
-        var early_status = early.status;
-        var early_bar = early.bar;
-        var token = Page(Data.Text(item.Movie, "title"), early_gate, () => { back = null; }, false, true);
+        // Cancelling leaves for the card; the new page's token stops the warm-up and the preroll.
+        var early = Preparation("Подключение к пирам…", () => ShowDetails(item.Movie), true);
+        var early_gate = early.Host;
+        var early_status = early.Status;
+        var early_bar = early.Indicator;
+        var token = Page(Data.Text(item.Movie, "title"), early_gate, () => ShowDetails(item.Movie), false, true);
         // Linking the page token with the command token lets either leaving the page or a later
         // player command cancel preloading, the preroll and the wait before Play.
         using var operation = CancellationTokenSource.CreateLinkedTokenSource(token, commandToken);
@@ -107,7 +107,7 @@ public partial class MainWindow
         header.SetBinding(UIElement.VisibilityProperty, new Binding("Visibility") { Source = controls });
         overlay.Children.Add(header);
         var preparation = Preparation("Загрузка видео… 0%", () => RestoreWindow(), true);
-        var loading = preparation.gate; var loadingStatus = preparation.status; var loadingBar = preparation.bar;
+        var loading = preparation.Host; var loadingStatus = preparation.Status; var loadingBar = preparation.Indicator;
         playerBuffering = true;
         overlay.Children.Add(loading);
 
@@ -126,15 +126,16 @@ public partial class MainWindow
         playerSeek = new Slider { Minimum = 0, Maximum = 1, Margin = new(4, 8, 4, 8), IsMoveToPointEnabled = true };
         // The flag marks a drag in progress; the position is applied once, on release, instead of
         // on every slider change.
-        playerSeek.PreviewMouseDown += (_, _) => playerSeeking = true;
-        playerSeek.PreviewMouseUp += (_, _) => { playerSeeking = false; current.Position = (float)playerSeek.Value; };
+        // The slider counts milliseconds, as UpdateTick sets it.
+        playerSeek.PreviewMouseDown += (_, _) => changingSeek = true;
+        playerSeek.PreviewMouseUp += (_, _) => { changingSeek = false; current.Time = (long)playerSeek.Value; };
         // Keyboard seeking on the slider is applied on key release, in the same way as a mouse
         // drag.
         playerSeek.KeyUp += (_, e) => { if (e.Key is Key.Left or Key.Right or Key.Home or Key.End or
-            Key.PageUp or Key.PageDown) current.Position = (float)playerSeek.Value; };
+            Key.PageUp or Key.PageDown) current.Time = (long)playerSeek.Value; };
         controls.Children.Add(playerSeek);
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center };
-        buttons.Children.Add(Button("Назад", () => { SavePlayback(); StopPlayer(); library.Screen = "title"; library.Status = ""; library.Nav = Nav(); library.Notify(); Render(); }, "back"));
+        buttons.Children.Add(Button("Назад", () => back?.Invoke(), "back"));
         buttons.Children.Add(Button("Предыдущая серия", () => SwitchEpisode(-1), "previous"));
         // Position is a 0..1 fraction and Duration is in ms, so 10 s on a 3,600,000 ms film is
         // 10000 / 3600000 ≈ 0.0028. The result is clamped at 0.
@@ -161,7 +162,7 @@ public partial class MainWindow
         buttons.Children.Add(audioChoices);
         var volume = new Slider { Minimum = 0, Maximum = 100, Value = Data.Number(settings, "volume", 100), Width = 90, Margin = new(8) };
         // The initial volume comes from settings, and every change is both applied and saved.
-        current.Volume = (int)volume.Value; volume.ValueChanged += (_, _) => { current.Volume = (int)volume.Value; Save(v => v["volume"] = (int)volume.Value); };
+        current.Volume = (int)volume.Value; volume.ValueChanged += (_, _) => { current.Volume = (int)volume.Value; settings["volume"] = (int)volume.Value; Data.Save("settings.json", settings); };
         buttons.Children.Add(volume);
         playerClock = Label("00:00:00", 13);
         buttons.Children.Add(playerClock);
@@ -170,6 +171,11 @@ public partial class MainWindow
         AutomationProperties.SetName(audioChoices, "Звуковая дорожка"); AutomationProperties.SetName(volume, "Громкость");
         var view = new LibVLCSharp.WPF.VideoView { MediaPlayer = current, Content = overlay };
         playerView = view;
+        // The other version's player handlers hold what the ones below lack: the resume position,
+        // the preroll's content events and the autonext setting at the end.
+        var events = new PlayerView { owner = this, current = current, item = item, overlay = overlay, loading = loading, buffering = buffering, loadingBar = loadingBar, loadingStatus = loadingStatus, toggle = toggle, volume = volume };
+        current.Playing += events.OnPlaying;
+        current.EndReached += events.OnEnded;
         // VLC callbacks arrive on native threads; never touch WPF controls or state from them.
         current.Playing += (_, _) => Dispatcher.BeginInvoke(() => {
             playerBuffering = false; buffering.Visibility = Visibility.Collapsed;
@@ -190,11 +196,8 @@ public partial class MainWindow
         });
         current.EncounteredError += (_, _) => Dispatcher.BeginInvoke(() => {
             loading.Visibility = Visibility.Collapsed;
-            library.Status = "Не удалось воспроизвести выбранный файл."; library.Notify();
+            playerState.Text = "Не удалось воспроизвести выбранный файл.";
         });
-        // Progress is saved as completed at full length first. At the last file, SwitchEpisode
-        // does nothing.
-        current.EndReached += (_, _) => Dispatcher.BeginInvoke(() => { SavePlayback(true); library.Status = "Следующая серия начинается автоматически."; SwitchEpisode(1); });
         Page(Data.Text(item.Movie, "title"), view, () => { RestoreWindow(); },
              false, false);
         Rail.IsEnabled = Tools.IsEnabled = false;
@@ -271,7 +274,7 @@ public partial class MainWindow
         fullscreenVideo = !fullscreenVideo;
         Header.Visibility = Rail.Visibility = fullscreenVideo ? Visibility.Collapsed : Visibility.Visible;
         PageFrame.Margin = fullscreenVideo ? new(0) : new(14, 10, 18, 12);
-        if (fullscreenVideo) CoverMonitor();
+        CoverMonitor(fullscreenVideo);
         RevealControls();
     }
     private void RevealControls() {

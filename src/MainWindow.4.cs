@@ -27,7 +27,7 @@ namespace DradeVel.Windows;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class GalleryPage
+    private sealed partial class CardGallery
     {
         internal async Task CatalogAsync(JsonObject snapshot)
         {
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                 foreach(var movie in items)
                 {
                     var key=Data.MovieKey(movie);
-                    // Only existing cards are updated here; new items get cards in SyncCards.
+                    // Only existing cards are updated here; new items get cards in Append.
                     if(!movieByKey.TryGetValue(key,out var existing))continue;
                     var merged=movie.DeepClone().AsObject();
                     // A snapshot with empty detail fields keeps the values already fetched for the
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
                         for(int i=0;i<tags.Length;i++){tags[i].Text=labels[i];((UIElement)tags[i]).Visibility=labels[i].Length==0||labels[i]=="0"?Visibility.Collapsed:Visibility.Visible;}
                     }
                 }
-                SyncCards(items);
+                Append(items);
                 for(int i=0;i<items.Count;i++)
                 {
                     var button=cardByKey[Data.MovieKey(items[i])];var current=((Panel)cards).Children.IndexOf(button);
@@ -171,10 +171,10 @@ public partial class MainWindow : Window
                         scroll.ScrollToVerticalOffset(scroll.VerticalOffset + anchorCard.TranslatePoint(new Point(), scroll).Y - anchor.top);
                     if (cardByKey.TryGetValue(focused, out var focusCard)) focusCard.Focus();
                     owner.Footer.Text = footer;
-                    RefreshVisible();
+                    Load();
                     // A second refresh after layout settles catches cards that were not yet
                     // loaded.
-                    owner.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(RefreshVisible));
+                    owner.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(Load));
                 }
             }
             finally
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
                 // Always runs so the in-flight count is released and the queue can start the next
                 // request.
                 artInFlight--;
-                owner.Dispatcher.BeginInvoke(new Action(PumpArtQueue), DispatcherPriority.Background);
+                owner.Dispatcher.BeginInvoke(new Action(Load), DispatcherPriority.Background);
             }
         }
 
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
                 if (visit.IsCancellationRequested) return;
                 if (cardByKey.TryGetValue(selectedCard, out var selected)) selected.Focus();
                 restoring = false;
-                RefreshVisible();
+                Load();
             }));
         }
     }

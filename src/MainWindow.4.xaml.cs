@@ -37,14 +37,14 @@ public partial class MainWindow : Window {
             await library.Sync();
             var movie = new JsonObject { ["catalog_id"] = "tv-smoke", ["title"] = "Тестовый сериал" };
             var original = library.Progress(movie) ?? throw new IOException("История не получена.");
-            result["initialPosition"] = Number(original, "position");
-            result["initialEpisode"] = Number(original, "index");
+            result["initialPosition"] = Data.Number(original, "position");
+            result["initialEpisode"] = Data.Number(original, "index");
             result["favoriteReceived"] = library.IsFavorite(movie);
             var updated = original.DeepClone().AsObject();
             updated["position"] = 29000;
             library.SaveProgress(movie, updated);
             await library.Sync();
-            result["savedPosition"] = Number(library.Progress(movie), "position");
+            result["savedPosition"] = Data.Number(library.Progress(movie), "position");
             section = "favorite";
             await LoadCatalog();
             var favoritesView = (ScrollViewer)ContentHost.Content;
@@ -58,9 +58,9 @@ public partial class MainWindow : Window {
             Save("smoke-phase.json", new JsonObject { ["phase"] = "favorites-visible" });
             await Verify(() => {
                 var item = favoritesCards.Children.OfType<Button>().FirstOrDefault()?.DataContext as JsonObject;
-                return item != null && Text(item, "catalog_id") == "remote-newest";
+                return item != null && Data.Text(item, "catalog_id") == "remote-newest";
             });
-            result["newestFavoriteFirst"] = Text(library.Favorites.First(), "catalog_id") == "remote-newest";
+            result["newestFavoriteFirst"] = Data.Text(library.Favorites.First(), "catalog_id") == "remote-newest";
             await Verify(() => {
                 var content = favoritesCards.Children.OfType<Button>().First().Content as StackPanel;
                 // A loaded poster is recognised only when the card's first image holds a
@@ -74,24 +74,24 @@ public partial class MainWindow : Window {
             result["favoritesViewRetained"] = ReferenceEquals(ContentHost.Content, favoritesView);
             result["existingCardRetained"] = favoritesCards.Children.Contains(originalCard);
             Save("smoke-phase.json", new JsonObject { ["phase"] = "favorite-arrived" });
-            await Verify(() => !favoritesCards.Children.OfType<Button>().Any(card => Text(card.DataContext as JsonObject, "catalog_id") == "remote-newest"));
-            result["favoriteRemovedLive"] = !library.Favorites.Any(x => Text(x, "catalog_id") == "remote-newest");
+            await Verify(() => !favoritesCards.Children.OfType<Button>().Any(card => Data.Text(card.DataContext as JsonObject, "catalog_id") == "remote-newest"));
+            result["favoriteRemovedLive"] = !library.Favorites.Any(x => Data.Text(x, "catalog_id") == "remote-newest");
             // Stopped before the device and remote steps so background refreshes do not replace
             // ContentHost.Content while those steps inspect it.
             tick.Stop();
             var devices = await library.RemoteRequest("manage", new JsonObject { ["action"] = "list" });
             // Single throws unless exactly one device in the list is marked current.
-            var current = Rows(devices, "devices").Single(x => Text(x, "current") == "true");
-            await library.RemoteRequest("manage", new JsonObject { ["action"] = "rename", ["device_id"] = Text(current, "device_id"), ["name"] = "Гостиная" });
+            var current = Data.Rows(devices, "devices").Single(x => Data.Text(x, "current") == "true");
+            await library.RemoteRequest("manage", new JsonObject { ["action"] = "rename", ["device_id"] = Data.Text(current, "device_id"), ["name"] = "Гостиная" });
             var accountPanel = Column();
             Page("Аккаунт", Scroll(accountPanel));
             await LoadDevices(accountPanel, null);
             result["deviceNameShown"] = Descendants<TextBlock>(accountPanel).Any(x => x.Text.StartsWith("Гостиная"));
-            RenameDevice(accountPanel, Text(current, "device_id"), "Гостиная");
+            RenameDevice(accountPanel, Data.Text(current, "device_id"), "Гостиная");
             // Single also asserts that the rename editor is the only text box on the account
             // panel.
             Descendants<TextBox>(accountPanel).Single().Text = "Спальня";
-            Descendants<Button>(accountPanel).Single(x => AutomationProperties.GetName(x) == "Сохранить").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Descendants<Button>(accountPanel).Single(x => AutomationProperties.GetName(x) == "Сохранить").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             await Verify(() => Descendants<TextBlock>(accountPanel).Any(x => x.Text.StartsWith("Спальня")));
             result["deviceRenamedFromAccount"] = true;
             var playback = new JsonObject {
@@ -132,11 +132,11 @@ public partial class MainWindow : Window {
             // from 900000 to 500000 while ticks advance from 80 to 2100. The expected 2000 ms
             // execution and 20 ms queue time show that durations come from tick differences (2100
             // - 100, 100 - 80), not wall time.
-            result["remoteTimingMonotonic"] = Number(before, "execution_ms") == 2_000 && Number(before, "ui_queue_ms") == 20
-                && Number(after, "execution_ms") == 2_000 && Number(after, "finished_at_ms") == 500_000;
+            result["remoteTimingMonotonic"] = Data.Number(before, "execution_ms") == 2_000 && Data.Number(before, "ui_queue_ms") == 20
+                && Data.Number(after, "execution_ms") == 2_000 && Data.Number(after, "finished_at_ms") == 500_000;
             result["uiNavigationFocusMoved"] = Navigation.Children.OfType<Button>().Any(x => x.Tag as string == "movies" && x.IsKeyboardFocusWithin);
             var cards = Descendants<Button>((DependencyObject)ContentHost.Content).Select(x => x.DataContext as JsonObject).OfType<JsonObject>().ToArray();
-            result["uiFilteredCardsVisible"] = cards.Length == 2 && Text(cards[0], "catalog_id") == "ui-2024";
+            result["uiFilteredCardsVisible"] = cards.Length == 2 && Data.Text(cards[0], "catalog_id") == "ui-2024";
             ShowFilters();
             // Waiting at Loaded priority lets the filter page build its visual tree so the combo
             // boxes and check boxes below can be found.
@@ -232,13 +232,13 @@ public partial class MainWindow : Window {
             foreach (var child in Descendants<T>(VisualTreeHelper.GetChild(root, n))) yield return child;
     }
     private sealed partial record Playback(JsonObject Movie, JsonObject Release, JsonObject Torrent, JsonObject[] Files, int At) {
-        public string Hash => Text(Torrent, "hash");
+        public string Hash => Data.Text(Torrent, "hash");
         public JsonObject File => Files[At];
         /// <summary>
         /// Falls back to the position plus one when the file entry has no id, giving ids that start
         /// at 1.
         /// </summary>
-        public int Index => (int)Number(File, "id", At + 1);
-        public string Path => Text(File, "path");
+        public int Index => (int)Data.Number(File, "id", At + 1);
+        public string Path => Data.Text(File, "path");
     }
 }

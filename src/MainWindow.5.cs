@@ -899,7 +899,7 @@ public partial class MainWindow : Window, IComponentConnector
             if (playback != null)
             {
                 this.owner.activePreroll?.Event("content_complete");
-                this.owner.SavePlayback(finished: true);
+                this.owner.SavePlayback(completed: true);
                 // Auto-advance happens only when the setting is exactly "true" and a later file
                 // exists. With 5 files and At = 4, 4 + 1 < 5 fails, so the finished message is
                 // shown instead.
@@ -916,7 +916,7 @@ public partial class MainWindow : Window, IComponentConnector
 
         internal void Close()
         {
-            this.owner.SavePlayback(finished: false);
+            this.owner.SavePlayback(completed: false);
             this.owner.StopPlayer();
             this.owner.Run(this.dropTask ?? (this.dropTask = DropTorrent));
             // Torrents with several files return to the episode list. A single file goes back to

@@ -202,7 +202,7 @@ public partial class MainWindow
             panel.Children.Add(status);
             var actions = Row();
             actions.Children.Add(Button("Синхронизировать", () => SyncAccount(status), "refresh"));
-            var signOut = Button("Выйти", () => { library.SignOut(); ShowAccount(); });
+            var signOut = Button("Выйти", () => { Run(library.Logout); ShowAccount(); });
             signOut.Margin = new Thickness(12, 0, 0, 0);
             actions.Children.Add(signOut);
             panel.Children.Add(actions);
@@ -225,7 +225,7 @@ public partial class MainWindow
                 // success the whole view is rebuilt.
                 if (busy) return;
                 busy = true; signIn.IsEnabled = false; status.Text = registerMode ? "Создаём аккаунт…" : "Входим…";
-                try { await library.SignIn(email.Text, password.Password, registerMode); }
+                try { await library.Login(email.Text, password.Password, registerMode); }
                 catch (Exception exception) { status.Text = exception.Message; busy = false; signIn.IsEnabled = true; return; }
                 ShowAccount();
                 await LoadViewAsync();
@@ -246,8 +246,7 @@ public partial class MainWindow
             panel.Children.Add(status);
             password.KeyDown += (_, e) => { if (e.Key == Key.Enter) signIn.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
         }
-        // The delete-profile action is offered only to a signed-in user.
-        Page("Аккаунт", shell, signedIn ? DeleteProfile : null);
+        Page("Аккаунт", shell, signedIn ? () => SelectSection(section) : null);
     }
 
     private async Task LoadDevices(StackPanel panel, string? remove = null)

@@ -225,6 +225,26 @@ public partial class MainWindow : Window
         // The background refresh gets the rows panel so more releases can be added after the first
         // render.
         Run(() => RefreshTorrents(movie, rows));
+
+        // The search for more releases and the backdrop are the other version's details class's
+        // work; it draws into detached copies, and this page redraws its own rows and facts once
+        // it is done. A release found by several sources is listed once.
+        async Task RefreshTorrents(JsonObject movie, StackPanel rows)
+        {
+            var details = new DetailsView
+            {
+                owner = this, movie = movie, releases = releases, rows = new StackPanel(), quality = quality, hdr = hdr, audio = audio,
+                status = status, backdrop = backdrop, screen = screen, ct = viewCancellation.Token,
+                facts = new TextBlock(), director = new TextBlock(), cast = new TextBlock(), description = new TextBlock()
+            };
+            await Task.WhenAll(details.LoadReleases(), details.LoadArtwork());
+            if (details.ct.IsCancellationRequested) return;
+            List<JsonObject> unique = releases.DistinctBy(release => Data.Text(release, "magnet")).ToList();
+            releases.Clear();
+            releases.AddRange(unique);
+            SyncMeta();
+            RenderReleases();
+        }
     }
 
     void ShowResume(JsonObject movie)

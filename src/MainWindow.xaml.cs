@@ -18,7 +18,7 @@ using Point = System.Windows.Point;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
-using WindowsUpdate;
+using static DradeVel.Windows.WindowsUpdate;
 
 namespace DradeVel.Windows;
 
