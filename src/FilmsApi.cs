@@ -27,6 +27,13 @@ internal sealed class FilmsApi
         client.DefaultRequestHeaders.UserAgent.ParseAdd("DradeVel/0.1.10 Windows");
     }
 
+    /// <summary>The server this client talks to: the public origin, or the local one in smoke account mode.</summary>
+    public string ServerAddresses => client.BaseAddress!.ToString();
+
+    /// <summary>Whether this computer is on a network at all; without one the server is not the cause of a failure.</summary>
+    public string Ability => System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()
+        ? "Сеть подключена" : "Нет подключения к сети";
+
     public async Task<JsonObject> Get(string path, CancellationToken token)
     {
         using HttpResponseMessage response = await client.GetAsync(path, token);
