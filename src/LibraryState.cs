@@ -102,6 +102,36 @@ internal sealed class LibraryState
     }
     public void SaveProgress(JsonObject movie, JsonObject progress) => Change("progress:" + Data.MovieKey(movie), progress);
     public void RemoveProgress(JsonObject movie) => Change("progress:" + Data.MovieKey(movie), null);
+    /// <summary>
+    /// Records a viewing chosen on the card without playing ("mark as watched"): the given file,
+    /// episode and position of the release become the title's progress, stamped with the catalog id
+    /// the card compares. Episode progress saved for the same release is kept, and the marked
+    /// episode gets the watched flag.
+    /// </summary>
+    public void MarkProgress(JsonObject movie, JsonObject release, long position, string file, long index, bool watched)
+    {
+        var hash = Data.TorrentHash(Data.Text(release, "magnet"));
+        var progress = Progress(movie) is { } saved && Data.Text(saved, "hash") == hash ? saved.DeepClone().AsObject() : new JsonObject();
+        if (progress["episode_progress"] is not JsonObject episodes) progress["episode_progress"] = episodes = new JsonObject();
+        episodes[index.ToString()] = new JsonObject
+            { ["position"] = position, ["duration"] = Data.Number(progress, "duration", 0), ["watched"] = watched };
+        var catalog = Data.MoviePayload(movie);
+        catalog["selected_torrent"] = release.DeepClone();
+        catalog["torrents"] = new JsonArray(release.DeepClone());
+        progress["catalog_id"] = Data.Text(movie, "catalog_id");
+        progress["hash"] = hash; progress["magnet"] = Data.Text(release, "magnet");
+        progress["title"] = Data.Text(movie, "title"); progress["poster"] = Data.Text(movie, "poster");
+        progress["index"] = index; progress["file"] = file; progress["position"] = position; progress["watched"] = watched;
+        progress["viewed"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        progress["catalog_movie"] = catalog;
+        SaveProgress(movie, progress);
+    }
+    /// <summary>
+    /// Catalog ids and file paths are compared in one form: trimmed, Unicode-composed, with forward
+    /// slashes and lower case, so a path saved on one device finds the engine's file on another.
+    /// </summary>
+    public static string Normalize(string value) =>
+        value.Trim().Normalize(NormalizationForm.FormC).Replace('\\', '/').ToLowerInvariant();
     private void Change(string key, JsonObject? value)
     {
         SetItem(key, value);
@@ -131,7 +161,7 @@ internal sealed class LibraryState
             ["value"] = value?.DeepClone()
         };
     }
-    public async Task Login(string email, string password, bool register)
+    public async Task Login(string email, string password, bool register = false)
     {
         await gate.WaitAsync();
         try
@@ -188,7 +218,8 @@ internal sealed class LibraryState
         if (!await gate.WaitAsync(0)) return;
         try
         {
-        if (UserId.Length == 0) return;
+        // A guest has no account library to sync; the guest's history goes up instead.
+        if (UserId.Length == 0) { await SyncGuest(); return; }
         CaptureGuest();
         for (var page = 0; page < MaximumBulkSyncPages; page++)
         {
@@ -247,7 +278,7 @@ internal sealed class LibraryState
         if (!SignedIn) throw new AccountSessionExpired();
         return api.Account(action, body, token, ct);
     }
-    public Task<JsonObject> RemoteRequest(string action, JsonObject body, CancellationToken ct)
+    public Task<JsonObject> RemoteRequest(string action, JsonObject body, CancellationToken ct = default)
     {
         if (token.Length == 0 || UserId.Length == 0) throw new AccountSessionExpired();
         return api.Remote(action, body, token, ct);

@@ -310,6 +310,7 @@ public partial class MainWindow
         catalog["selected_torrent"] = item.Release.DeepClone();
         catalog["torrents"] = new JsonArray(item.Release.DeepClone());
         library.SaveProgress(item.Movie, new JsonObject {
+            ["catalog_id"] = Data.Text(item.Movie, "catalog_id"),
             ["hash"] = item.Hash, ["magnet"] = Data.Text(item.Release, "magnet"), ["title"] = Data.Text(item.Movie, "title"),
             ["poster"] = Data.Text(item.Movie, "poster"), ["index"] = item.Index, ["file"] = item.Path,
             ["position"] = position, ["duration"] = duration, ["viewed"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),

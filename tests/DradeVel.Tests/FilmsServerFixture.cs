@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using DradeVel.Windows;
 
 namespace DradeVel.Tests;
@@ -56,9 +57,29 @@ public sealed class FilmsServerFixture : IDisposable
         return api;
     }
 
+    /// <summary>
+    /// Calls one of the stand-in's own routes (stub/..., fixture-...) and reads its JSON answer; with
+    /// a body the call is a POST.
+    /// </summary>
+    internal JsonObject Stub(string path, JsonObject? body = null)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(Url) };
+        using var response = body == null ? http.GetAsync(path).Result
+            : http.PostAsync(path, new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json")).Result;
+        response.EnsureSuccessStatusCode();
+        return JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!.AsObject();
+    }
+
     public void Dispose()
     {
         if (!process.HasExited) process.Kill(entireProcessTree: true);
         process.Dispose();
     }
 }
+
+/// <summary>
+/// Tests that use LibraryState share one stand-in and the data folder's shared files
+/// (installation.json, account.json, library-guest.json, guest-session.json), so they run one at a time.
+/// </summary>
+[CollectionDefinition("library", DisableParallelization = true)]
+public sealed class LibraryCollection : ICollectionFixture<FilmsServerFixture>;
