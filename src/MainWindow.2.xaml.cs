@@ -459,8 +459,6 @@ public partial class MainWindow : Window
                     }
                 }, DispatcherPriority.Background);
         };
-        // Each resume shows the retained scroll viewer through Page and takes a fresh view token.
-        // Pages fetched under an earlier showing stop when that token is cancelled.
         (gallery.scroll, gallery.requested, gallery.pagination, gallery.emptyMessage, gallery.posterRetry, gallery.artLimit) = (scroll, requested, pagination, empty, posterRetry, artLimit);
         (gallery.gallerySection, gallery.previous, gallery.isSearch, gallery.footer, gallery.suspendedVisible, gallery.restoreAnchor) = (gallerySection, previous, isSearch, footer, suspendedVisible, restoreAnchor);
         void RegisterGallery()
@@ -474,6 +472,8 @@ public partial class MainWindow : Window
             Footer.Text = gallery.footer;
             if (isSearch) UpdateSearchFilters();
         }
+        // Each resume shows the retained scroll viewer through Page and takes a fresh view token.
+        // Pages fetched under an earlier showing stop when that token is cancelled.
         void ResumeGallery()
         {
             ct = gallery.ct = Page("", scroll, previous, false, false, isSearch);
