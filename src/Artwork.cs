@@ -28,9 +28,8 @@ internal sealed class Artwork(FilmsApi api, JsonObject settings)
     private readonly Dictionary<string, DateTime> failures = new(StringComparer.Ordinal);
     private readonly Dictionary<string, JsonObject> details = new(StringComparer.Ordinal);
 
-    /// <summary>The same server FilmsApi talks to: loopback in smoke account mode.</summary>
-    private static Uri Server => Data.SmokeAccountPort > 0
-        ? new Uri($"http://127.0.0.1:{Data.SmokeAccountPort}/") : FilmsApi.Origin;
+    /// <summary>The same server FilmsApi talks to (loopback in smoke account mode).</summary>
+    private Uri Server => new(api.ServerAddresses);
 
     /// <summary>The "Резервный доступ к источникам" switch, read live from the settings.</summary>
     public bool PreferRelay => Data.Text(settings, "network_compat") == "true";
