@@ -23,7 +23,7 @@ internal static class CatalogUi
         ["torrents"] = new JsonArray(new JsonObject
         {
             ["name"] = $"Демо {n} 1080p", ["size"] = "1.4 ГБ", ["seeders"] = n % 12, ["quality"] = 1080, ["language"] = "ru",
-            ["catalog_id"] = $"demo-{n}", ["magnet"] = $"magnet:?xt=urn:btih:{n:x40}&dn=demo-{n}"
+            ["catalog_id"] = $"demo-{n}-1080", ["magnet"] = $"magnet:?xt=urn:btih:{n:x40}&dn=demo-{n}"
         })
     });
 

@@ -57,11 +57,13 @@ internal sealed class LibraryState
         if (!SignedIn) return;
         // Only an explicit expiry ends the session; network failures and cancellation keep it so
         // the app works offline.
+        await gate.WaitAsync();
         try { await api.Account("me", new JsonObject(), token, CancellationToken.None); }
         catch (AccountSessionExpired) { ClearSession(); }
         catch (HttpRequestException) { }
         catch (IOException) { }
         catch (OperationCanceledException) { }
+        finally { gate.Release(); }
     }
     public string Email { get; private set; } = "";
     public string UserId { get; private set; } = "";

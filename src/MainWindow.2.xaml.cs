@@ -42,6 +42,7 @@ public partial class MainWindow : Window
         // Cancel the token of the previous view before swapping content, so its running loads and
         // page fetches stop.
         viewCancellation.Cancel(); viewCancellation.Dispose(); viewCancellation = new(); back = previous; closeDeadline = 0;
+        BackButton.Visibility = previous is null ? Visibility.Collapsed : Visibility.Visible;
         TitleText.Text = title; TitleText.Visibility = title.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         // Leaving the search page clears the typed text. Staying on search keeps it.
         if (!showSearch && SearchToolbar.Visibility == Visibility.Visible) searchField.Clear();
@@ -222,6 +223,7 @@ public partial class MainWindow : Window
             if (result.Count > 0)
             {
                 ShowCatalogResponse(result, FetchPage, GalleryKey());
+                token = viewCancellation.Token;
                 try
                 {
                     var fresh = await FetchCatalog(path, token);
@@ -598,7 +600,7 @@ public partial class MainWindow : Window
         var yearScroll=Scroll(yearPanel); yearScroll.MaxHeight=150; Field(content,"Годы",yearScroll);
         var actions=Row(); actions.Margin=new(0,14,0,0);
         var apply=Button("Применить",()=>{country=Selected(byCountry);genre=Selected(byGenre);sort=Selected(bySort);settings["sort_"+section]=sort;years=CatalogUi.Years(string.Join(",",selected));settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
-        var reset=Button("Сбросить",()=>{country=genre="";genre="0";sort="popular";settings["sort_"+section]=sort;years="";settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
+        var reset=Button("Сбросить",()=>{country=genre="";genre="0";sort=DefaultSort(section);settings["sort_"+section]=sort;years="";settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
         var close=Button("Закрыть",()=>{section="new";SetNavigation();LoadCatalog();},null,false);
         foreach(var button in new[]{apply,reset,close}){button.Width=122;button.HorizontalContentAlignment=HorizontalAlignment.Center;button.Margin=new(4,0,8,0);actions.Children.Add(button);}
         content.Children.Add(actions);

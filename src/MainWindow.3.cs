@@ -122,9 +122,11 @@ public partial class MainWindow : Window
                 {
                     var image = await owner.artwork.Poster(item.Movie, owner.catalogLifetime.Token);
                     // The image is assigned only if this visit is still live, but the slot is
-                    // released either way. Math.Max keeps the counter from dropping below zero.
+                    // released either way and the next posters are queued. Math.Max keeps the
+                    // counter from dropping below zero.
                     if (!visit.IsCancellationRequested) item.Image.Source = image;
                     artInFlight = Math.Max(0, artInFlight - 1);
+                    owner.Dispatcher.BeginInvoke(new Action(Load), DispatcherPriority.Background);
                 });
             }
         }

@@ -202,7 +202,7 @@ public partial class MainWindow
             panel.Children.Add(status);
             var actions = Row();
             actions.Children.Add(Button("Синхронизировать", () => SyncAccount(status), "refresh"));
-            var signOut = Button("Выйти", () => { Run(library.Logout); ShowAccount(); });
+            var signOut = Button("Выйти", () => Run(async () => { try { await library.Logout(); } finally { ShowAccount(); } }));
             signOut.Margin = new Thickness(12, 0, 0, 0);
             actions.Children.Add(signOut);
             panel.Children.Add(actions);

@@ -72,7 +72,7 @@ public partial class MainWindow
         pagination.Children.Clear();
         if (next < 0) return;
         Button more = null!;
-        more = Button(loading ? "Загружаем…" : "Показать ещё", () => Run(async () =>
+        more = Button("Показать ещё", () => Run(async () =>
         {
             more.IsEnabled = false;
             await loadMore();

@@ -106,7 +106,6 @@ public partial class MainWindow
             var panel = Column(24);
             panel.Children.Add(Label("Не удалось подготовить просмотр", 24));
             panel.Children.Add(Label(error.Message, 15, true));
-            panel.Children.Add(Button("Назад", () => SelectSection(section), "back"));
             Page("", panel, () => SelectSection(section));
             throw;
         }

@@ -108,9 +108,9 @@ public partial class MainWindow : Window
             // An empty filter value means "any". The HDR filter checks the tags for "HDR",
             // case-insensitively; "sdr" keeps only releases without it.
             IEnumerable<JsonObject> visible = releases.Where(r => Localized.IsRelease(r, movie) &&
-                (quality.SelectedValue as string is not { Length: >0 } q || Data.Text(r, "quality").Contains(q, StringComparison.OrdinalIgnoreCase)) &&
-                (hdr.SelectedValue as string is not { Length: >0 } h || (h == "hdr" ? Data.Text(r, "tags").Contains("HDR", StringComparison.OrdinalIgnoreCase) : !Data.Text(r, "tags").Contains("HDR", StringComparison.OrdinalIgnoreCase))) &&
-                (audio.SelectedValue as string is not { Length: >0 } a || Data.Text(r, "language") == a));
+                (Selected(quality) is not { Length: >0 } q || Data.Quality(r) == q) &&
+                (Selected(hdr) is not { Length: >0 } h || (h == "hdr" ? Data.Text(r, "tags").Contains("HDR", StringComparison.OrdinalIgnoreCase) : !Data.Text(r, "tags").Contains("HDR", StringComparison.OrdinalIgnoreCase))) &&
+                (Selected(audio) is not { Length: >0 } a || Data.Text(r, "language") == a));
             Border ReleaseRow(JsonObject item)
             {
                 Grid grid = new();

@@ -66,8 +66,8 @@ sealed class Accounts
     {
         lock (gate)
         {
+            if (Offline) return Error("offline", 503);
             if (action is "register" or "login") return SignIn(body, action == "register");
-            if (Offline && action is "ad-policy" or "ad-session" or "ad-event") return Error("offline", 503);
             if (!sessions.TryGetValue(bearer, out var session)) return Error("session_expired", 401);
             var (account, device) = session;
             switch (action)

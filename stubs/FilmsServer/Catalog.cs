@@ -28,9 +28,10 @@ sealed class Catalog(string file)
         long[] years = [.. query["years"].ToString().Split(',').Select(Number).Where(x => x > 0)];
         int offset = (int)Math.Max(0, Number(query["offset"].ToString()));
         int limit = Number(query["limit"].ToString()) is > 0 and var wanted ? (int)Math.Min(wanted, 100) : 60;
-        // Search and the empty section span the whole catalogue; other sections are listed per item.
+        // Search and the empty section span the whole catalogue and take the search term; other
+        // sections are listed per item.
         var shown = items.Where(x => section is "" or "search" || Strings(x, "sections").Contains(section))
-            .Where(x => term.Length == 0 || Text(x, "title").Contains(term, StringComparison.OrdinalIgnoreCase)
+            .Where(x => section is not ("" or "search") || term.Length == 0 || Text(x, "title").Contains(term, StringComparison.OrdinalIgnoreCase)
                 || Text(x, "original").Contains(term, StringComparison.OrdinalIgnoreCase)).ToList();
         var matching = shown.Where(x => country.Length == 0 || Strings(x, "countries").Contains(country))
             .Where(x => genre == 0 || Strings(x, "genre_ids").Contains(genre.ToString()))
@@ -71,14 +72,14 @@ sealed class Catalog(string file)
         return item == null ? [] : (JsonArray)Answer(item, "", false)["torrents"]!.DeepClone();
     }
 
-    // Art paths become absolute on the request's own host; each release names its title. A list
-    // answer leaves the long details out.
+    // Art paths become absolute on the request's own host; each release gets its own id, its
+    // title's with its quality. A list answer leaves the long details out.
     static JsonObject Answer(JsonObject item, string origin, bool details)
     {
         var answer = item.DeepClone().AsObject();
         foreach (string key in new[] { "poster", "background" })
             if (Text(answer, key) is { Length: > 0 } path && !path.Contains("://")) answer[key] = origin + path;
-        foreach (var torrent in Torrents(answer)) torrent["catalog_id"] = Text(item, "catalog_id");
+        foreach (var torrent in Torrents(answer)) torrent["catalog_id"] = Text(item, "catalog_id") + "-" + Text(torrent, "quality");
         if (details)
         {
             answer["overview"] = Text(item, "description");

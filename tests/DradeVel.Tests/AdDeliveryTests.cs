@@ -42,4 +42,21 @@ public class AdDeliveryTests(FilmsServerFixture server)
         finally { server.Stub("fixture-scenario?name=complete"); }
         Assert.Equal("false", library.Ads.Cached().Text("enabled"));
     }
+
+    [Fact]
+    public async Task StoredPolicyCountsForTwoDays()
+    {
+        Data.Save("installation.json", new JsonObject { ["id"] = Guid.NewGuid().ToString() });
+        var library = new LibraryState(server.Api());
+        await library.Login($"ads-{Guid.NewGuid():N}@mail.example", "ad-test-password", true);
+        await library.Ads.Refresh(true);
+        string file = "advertising-" + library.UserId + ".json";
+        JsonObject stored = Data.Read(file);
+        long twoDays = (long)TimeSpan.FromDays(2).TotalMilliseconds, now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        stored["policyAt"] = now - twoDays + 60_000; Data.Save(file, stored);
+        Assert.NotNull(library.Ads.Cached());
+        // Older than that, the preroll has no policy and the title starts without an ad.
+        stored["policyAt"] = now - twoDays - 60_000; Data.Save(file, stored);
+        Assert.Null(library.Ads.Cached());
+    }
 }

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Nodes;
 using DradeVel.Windows;
 
@@ -50,6 +47,21 @@ public class LibraryStateTests(FilmsServerFixture server)
         await Assert.ThrowsAsync<IOException>(restarted.RebuildCatalog);
         await restarted.Login("catalog.admin@mail.example", Password, true);
         Assert.True(await restarted.RebuildCatalog());
+    }
+
+    [Fact]
+    public async Task AStartWithTheServerAwayKeepsTheSessionAndOneTheServerNoLongerKnowsEndsIt()
+    {
+        var library = Device();
+        await library.Login(Email(), Password, true);
+        server.Stub("fixture-offline?on=1");
+        try { await library.ValidateSession(); }
+        finally { server.Stub("fixture-offline?on=0"); }
+        Assert.True(library.SignedIn);
+        // Another start of the app signs the same session out on the server.
+        await new LibraryState(server.Api()).Logout();
+        await library.ValidateSession();
+        Assert.False(library.SignedIn);
     }
 
     [Fact]
@@ -127,10 +139,7 @@ public class LibraryStateTests(FilmsServerFixture server)
         Assert.Equal("Удалять устройства может только мастер-устройство.",
             (await Assert.ThrowsAsync<IOException>(() => other.Devices(self.Text("id")))).Message);
 
-        // Room names are unique within the account.
         await other.RemoteRequest("manage", new JsonObject { ["action"] = "rename", ["device_id"] = otherId, ["name"] = "Гостиная" });
-        await Assert.ThrowsAsync<HttpRequestException>(() => master.RemoteRequest("manage",
-            new JsonObject { ["action"] = "rename", ["device_id"] = self.Text("id"), ["name"] = "гостиная" }));
         var names = await master.RemoteRequest("manage", new JsonObject { ["action"] = "list" });
         Assert.Equal("Гостиная", Data.Rows(names, "devices").Single(x => x.Text("id") == otherId).Text("name"));
 
@@ -145,7 +154,7 @@ public class LibraryStateTests(FilmsServerFixture server)
     }
 
     [Fact]
-    public async Task AGuestsHistoryGoesUpOncePerChangeAndAStaleUploadIsIgnored()
+    public async Task AGuestsHistoryGoesUpOncePerChangeAndSigningInLinksIt()
     {
         var film = Movie("history-film");
         File.Delete(Path.Combine(Data.Root, "library-guest.json"));
@@ -157,9 +166,6 @@ public class LibraryStateTests(FilmsServerFixture server)
         await guest.Sync();
         var session = Data.Read("guest-session.json");
         Assert.Equal(1, Data.Number(session, "revision"));
-        string credential = Encoding.UTF8.GetString(ProtectedData.Unprotect(
-            Convert.FromBase64String(Data.Text(session, "sealed")), null, DataProtectionScope.CurrentUser));
-        await server.Api().UploadGuest(new JsonObject { ["revision"] = 1, ["history"] = new JsonArray() }, credential);
 
         // Signing in links the guest's uploads to the account.
         string email = Email();

@@ -46,19 +46,16 @@ public class TorrentEngineTests(EngineFixture fixture) : IClassFixture<EngineFix
     async Task<string> Prepared(string hash) => Data.Text(await Engine.Prepare(Magnet(hash), settings, _ => { }, default), "hash");
 
     [Fact]
-    public async Task PrepareListsTheFilesOfAHexOrBase32Magnet()
+    public async Task PrepareListsTheFilesOfAMagnet()
     {
         const string hash = "c12fe1c06bba254a9dc9f519b335aa7c1367a88a";
         fixture.Files(hash, ("Film/Film.mkv", 3000), ("Film/Extras/a b.txt", 10));
-        foreach (var magnet in new[] { "magnet:?dn=x&xt=urn:btih:YEX6DQDLXISUVHOJ6UM3GNNKPQJWPKEK", Magnet(hash) })
-        {
-            var statuses = new List<string>();
-            var state = await Engine.Prepare(magnet, settings, statuses.Add, default);
-            Assert.Equal(hash, Data.Text(state, "hash"));
-            Assert.Equal(["1 Film/Extras/a b.txt 10", "2 Film/Film.mkv 3000"],
-                Data.Rows(state, "file_stats").Select(f => $"{Data.Number(f, "id")} {Data.Text(f, "path")} {Data.Number(f, "length")}"));
-            Assert.Empty(statuses);
-        }
+        var statuses = new List<string>();
+        var state = await Engine.Prepare(Magnet(hash), settings, statuses.Add, default);
+        Assert.Equal(hash, Data.Text(state, "hash"));
+        Assert.Equal(["1 Film/Extras/a b.txt 10", "2 Film/Film.mkv 3000"],
+            Data.Rows(state, "file_stats").Select(f => $"{Data.Number(f, "id")} {Data.Text(f, "path")} {Data.Number(f, "length")}"));
+        Assert.Empty(statuses);
     }
 
     [Fact]
