@@ -457,7 +457,7 @@ public partial class MainWindow : Window
                         }
                         catch (OperationCanceledException) { }
                         catch (Exception error) { ExceptionReporter.Report("catalog_page", error); }
-                        finally { if (!ct.IsCancellationRequested) loadingPage = false; }
+                        finally { loadingPage = false; }
                     }
                 }, DispatcherPriority.Background);
         };

@@ -123,8 +123,12 @@ public partial class MainWindow : Window
                     var image = await owner.artwork.Poster(item.Movie, owner.catalogLifetime.Token);
                     // The image is assigned only if this visit is still live, but the slot is
                     // released either way and the next posters are queued. Math.Max keeps the
-                    // counter from dropping below zero.
-                    if (!visit.IsCancellationRequested) item.Image.Source = image;
+                    // counter from dropping below zero. A card left without a poster shows the
+                    // placeholder until Artwork's retry pause ends; the image leaves the requested
+                    // set, so a retry or a poster cleared by Remember is asked for again.
+                    if (!visit.IsCancellationRequested) item.Image.Source = image ?? owner.stolenPoster;
+                    if (image is null) owner.artwork.MarkFailure(item.Movie);
+                    requested.Remove(item.Image);
                     artInFlight = Math.Max(0, artInFlight - 1);
                     owner.Dispatcher.BeginInvoke(new Action(Load), DispatcherPriority.Background);
                 });

@@ -70,9 +70,12 @@ public partial class MainWindow : Window
 
         SyncMeta();
         StackPanel actions = Row();
-        Button favorite = Button(library.IsFavorite(movie) ? "Убрать из избранного" : "В избранное", () =>
+        Button favorite = null!;
+        favorite = Button(library.IsFavorite(movie) ? "Убрать из избранного" : "В избранное", () =>
         {
-            library.ToggleFavorite(movie);
+            var added = library.ToggleFavorite(movie);
+            // The caption is the button's text block, alone or beside its icon.
+            (favorite.Content as TextBlock ?? ((Panel)favorite.Content).Children.OfType<TextBlock>().First()).Text = added ? "Убрать из избранного" : "В избранное";
             SyncMeta();
             Run(SyncQuietly);
         }, "star");
@@ -439,7 +442,8 @@ public partial class MainWindow : Window
             status.Text = error.Message;
             if (indicator is not null) indicator.Visibility = Visibility.Collapsed;
             // Retry repeats the call with the same arguments, including the inline host.
-            panel.Children.Add(Button("Повторить", () => Run(() => Prepare(movie, release, progress, choose, restart, host)), "retry"));
+            // The failed overlay is dismissed first, so the retry's overlay does not stack on it.
+            panel.Children.Add(Button("Повторить", () => { Dismiss(); Run(() => Prepare(movie, release, progress, choose, restart, host)); }, "retry"));
         }
         finally { finished = true; }
     }

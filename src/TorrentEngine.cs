@@ -65,6 +65,8 @@ sealed class TorrentEngine : IDisposable
             }
             if (!ready)
             {
+                // An engine that never answered is ended, so the next Start launches a new one.
+                Stop();
                 throw new IOException("TorrServer не ответил.");
             }
         }

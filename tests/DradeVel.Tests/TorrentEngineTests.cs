@@ -108,6 +108,18 @@ public class TorrentEngineTests(EngineFixture fixture) : IClassFixture<EngineFix
     }
 
     [Fact]
+    public async Task AnEngineThatNeverAnswersIsStoppedWhenStartGivesUp()
+    {
+        // Kestrel binds the endpoint from the configuration instead of --port, so the echo poll
+        // finds nobody while the process keeps running.
+        using var engine = new TorrentEngine();
+        Environment.SetEnvironmentVariable("Kestrel__Endpoints__Elsewhere__Url", "http://127.0.0.1:0");
+        try { await Assert.ThrowsAsync<IOException>(() => engine.Start(settings, default)); }
+        finally { Environment.SetEnvironmentVariable("Kestrel__Endpoints__Elsewhere__Url", null); }
+        Assert.False(engine.Running);
+    }
+
+    [Fact]
     public async Task WarmReadsTheHeadAndTailUpToTheBudget()
     {
         var hash = NewHash();
