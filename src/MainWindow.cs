@@ -70,12 +70,13 @@ public partial class MainWindow : Window
 
         SyncMeta();
         StackPanel actions = Row();
+        string FavoriteCaption() => library.IsFavorite(movie) ? "Убрать из избранного" : "В избранное";
         Button favorite = null!;
-        favorite = Button(library.IsFavorite(movie) ? "Убрать из избранного" : "В избранное", () =>
+        favorite = Button(FavoriteCaption(), () =>
         {
-            var added = library.ToggleFavorite(movie);
+            library.ToggleFavorite(movie);
             // The caption is the button's text block, alone or beside its icon.
-            (favorite.Content as TextBlock ?? ((Panel)favorite.Content).Children.OfType<TextBlock>().First()).Text = added ? "Убрать из избранного" : "В избранное";
+            (favorite.Content as TextBlock ?? ((Panel)favorite.Content).Children.OfType<TextBlock>().First()).Text = FavoriteCaption();
             SyncMeta();
             Run(SyncQuietly);
         }, "star");
