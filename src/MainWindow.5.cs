@@ -61,11 +61,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public List<CheckBox> checks;
 
-        public Func<Choice, bool> defaultSortFilter;
-
-        public CatalogFilters()
-        {
-        }
 
         internal void UpdateYearSummary()
         {
@@ -96,8 +91,8 @@ public partial class MainWindow : Window, IComponentConnector
         {
             this.byCountry.SelectedIndex = (this.byGenre.SelectedIndex = 0);
             // Reset selects the section's default sort and falls back to the first choice when
-            // none matches. The predicate is cached on first use.
-            this.bySort.SelectedItem = this.sortChoices.FirstOrDefault(this.defaultSortFilter ?? (this.defaultSortFilter = this.IsDefaultSort)) ?? this.sortChoices.First();
+            // none matches.
+            this.bySort.SelectedItem = this.sortChoices.FirstOrDefault(this.IsDefaultSort) ?? this.sortChoices.First();
             foreach (CheckBox item in this.checks)
             {
                 item.IsChecked = false;
@@ -126,17 +121,14 @@ public partial class MainWindow : Window, IComponentConnector
 
         public CatalogFilters filters;
 
-        public YearToggle()
-        {
-        }
 
-        internal void OnChecked(object b, RoutedEventArgs c)
+        internal void OnChecked(object sender, RoutedEventArgs e)
         {
             this.filters.selected.Add(this.year);
             this.filters.UpdateYearSummary();
         }
 
-        internal void OnUnchecked(object b, RoutedEventArgs c)
+        internal void OnUnchecked(object sender, RoutedEventArgs e)
         {
             this.filters.selected.Remove(this.year);
             this.filters.UpdateYearSummary();
@@ -175,21 +167,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public Image backdrop;
 
-        public Func<JsonObject, bool> qualityFilter;
-
-        public Func<JsonObject, bool> hdrFilter;
-
-        public Func<JsonObject, bool> audioFilter;
-
-        public SelectionChangedEventHandler filterChanged;
-
-        public Func<JsonObject, bool> sameMovieFilter;
-
-        public Func<JsonObject, IEnumerable<JsonObject>> searchSelector;
-
-        public DetailsView()
-        {
-        }
 
         internal void ReloadCatalog()
         {
@@ -200,7 +177,7 @@ public partial class MainWindow : Window, IComponentConnector
         {
             // Empty parts and a bare "0", such as a missing rating or runtime, are dropped before
             // joining with " · ".
-            this.facts.Text = string.Join(" · ", new string[6]
+            this.facts.Text = string.Join(" · ", new string[]
             {
                 ((Data.Text(this.movie, "type", "") == "tv") ? "Сериал" : "Фильм"),
                 Data.Text(this.movie, "year", ""),
@@ -234,81 +211,84 @@ public partial class MainWindow : Window, IComponentConnector
             this.owner.Run(this.owner.LoadCatalog);
         }
 
+        /// <summary>Only a release with a usable info hash can be played.</summary>
+        static bool IsPlayable(JsonObject release) => Data.TorrentHash(Data.Text(release, "magnet")).Length > 0;
+
+        /// <summary>The same torrent from several sources is one row.</summary>
+        static string Hash(JsonObject release) => Data.TorrentHash(Data.Text(release, "magnet"));
+
+        static JsonObject MostSeeded(IGrouping<string, JsonObject> same) => same.MaxBy(Seeders)!;
+
+        static bool IsNotCam(JsonObject release) => !Data.IsCamOrTs(release);
+
+        static long Seeders(JsonObject release) => Data.Number(release, "seeders");
+
+        /// <summary>Both the catalogue's item and the release search answer with "torrents".</summary>
+        static IEnumerable<JsonObject> Torrents(JsonObject answer) => Data.Rows(answer, "torrents");
+
+        /// <summary>The wider search runs when no collected release is one that is shown.</summary>
+        static bool CannotBeShown(JsonObject release) => !IsPlayable(release) || !IsNotCam(release);
+
         internal void RenderReleases()
         {
             this.rows.Children.Clear();
-            IEnumerable<JsonObject> distinct = this.releases.Where(MainWindow.z.lc.pv).GroupBy(MainWindow.z.lc.pw, StringComparer.OrdinalIgnoreCase).Select(MainWindow.z.lc.px).Where(MainWindow.z.lc.qa);
-            IEnumerator<JsonObject> enumerator = distinct
-                .Where(this.qualityFilter ?? (this.qualityFilter = this.MatchesQuality))
-                .Where(this.hdrFilter ?? (this.hdrFilter = this.MatchesHdr))
-                .Where(this.audioFilter ?? (this.audioFilter = this.MatchesAudio))
-                .OrderByDescending(MainWindow.z.lc.qb)
-                .GetEnumerator();
-            try
+            IEnumerable<JsonObject> distinct = this.releases.Where(IsPlayable).GroupBy(Hash, StringComparer.OrdinalIgnoreCase).Select(MostSeeded).Where(IsNotCam);
+            foreach (JsonObject release in distinct
+                .Where(this.MatchesQuality)
+                .Where(this.MatchesHdr)
+                .Where(this.MatchesAudio)
+                .OrderByDescending(Seeders))
             {
-                while (enumerator.MoveNext())
+                ReleaseEntry entry = new ReleaseEntry();
+                entry.details = this;
+                entry.release = release;
+                string name = Data.ReleaseName(entry.release);
+                string quality = Data.Quality(entry.release);
+                // The quality is appended only when the name lacks it. "4K" also counts as
+                // present when the name contains "2160p". For example, "Film 2160p" with
+                // quality 4K stays unchanged, while "Film" becomes "Film · 4K".
+                if (quality.Length > 0 && quality != "—" && !name.Contains(quality, StringComparison.OrdinalIgnoreCase) && (!(quality == "4K") || !name.Contains("2160p", StringComparison.OrdinalIgnoreCase)))
                 {
-                    ReleaseEntry entry = new ReleaseEntry();
-                    entry.details = this;
-                    entry.release = enumerator.Current;
-                    string text = Data.ReleaseName(entry.release);
-                    string text2 = Data.Quality(entry.release);
-                    // The quality is appended only when the name lacks it. "4K" also counts as
-                    // present when the name contains "2160p". For example, "Film 2160p" with
-                    // quality 4K stays unchanged, while "Film" becomes "Film · 4K".
-                    if (text2.Length > 0 && text2 != "—" && !text.Contains(text2, StringComparison.OrdinalIgnoreCase) && (!(text2 == "4K") || !text.Contains("2160p", StringComparison.OrdinalIgnoreCase)))
-                    {
-                        text = text + " · " + text2;
-                    }
+                    name = name + " · " + quality;
+                }
 
-                    MainWindow.az cells = default;
-                    cells.row = new Grid();
-                    cells.row.ColumnDefinitions.Add(new ColumnDefinition
+                Grid row = new Grid();
+                row.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(1.0, GridUnitType.Star)
+                });
+                // The first column is star-sized and takes the remaining width for the name.
+                // The three fixed widths hold the source, size and seed cells.
+                foreach (double width in new[] { 146.0, 88.0, 92.0 })
+                {
+                    row.ColumnDefinitions.Add(new ColumnDefinition
                     {
-                        Width = new GridLength(1.0, GridUnitType.Star)
+                        Width = new GridLength(width)
                     });
-                    // The first column is star-sized and takes the remaining width for the name.
-                    // The three fixed widths hold the source, size and seed cells.
-                    double[] array = new double[3] { 146.0, 88.0, 92.0 };
-                    for (int i = 0; i < array.Length; i++)
-                    {
-                        double id = array[i];
-                        cells.row.ColumnDefinitions.Add(new ColumnDefinition
-                        {
-                            Width = new GridLength(id)
-                        });
-                    }
-
-                    JsonArray jsonArray = entry.release["sources"] as JsonArray;
-                    // Several sources are joined with " + ". When there are none, the single
-                    // "source" field is used, and "RuTor" when that is absent too.
-                    string text3 = ((jsonArray != null) ? string.Join(" + ", jsonArray.OfType<JsonValue>()) : "");
-                    if (text3.Length == 0)
-                    {
-                        text3 = Data.Text(entry.release, "source", "RuTor");
-                    }
-
-                    MainWindow.hn(1, text3, true, ref cells);
-                    MainWindow.hn(2, Data.Text(entry.release, "size", "—"), false, ref cells);
-                    MainWindow.hn(3, "Сиды: " + Data.Text(entry.release, "upload", "—"), true, ref cells);
-                    TextBlock content = MainWindow.Label(text, 14.0, false);
-                    content.TextWrapping = TextWrapping.NoWrap;
-                    content.TextTrimming = TextTrimming.CharacterEllipsis;
-                    cells.row.Children.Add(content);
-                    Button button = this.owner.Button(text, entry.Open, null, false);
-                    button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-                    button.Background = new SolidColorBrush(Color.FromArgb(158, 19, 22, 27));
-                    button.BorderBrush = new SolidColorBrush(Color.FromArgb(130, 53, 59, 67));
-                    button.Content = cells.row;
-                    this.rows.Children.Add(button);
                 }
-            }
-            finally
-            {
-                if (enumerator != null)
+
+                JsonArray sourceList = entry.release["sources"] as JsonArray;
+                // Several sources are joined with " + ". When there are none, the single
+                // "source" field is used, and "RuTor" when that is absent too.
+                string sources = ((sourceList != null) ? string.Join(" + ", sourceList.OfType<JsonValue>()) : "");
+                if (sources.Length == 0)
                 {
-                    enumerator.Dispose();
+                    sources = Data.Text(entry.release, "source", "RuTor");
                 }
+
+                MainWindow.AddWithNumber(1, sources, true, ref row);
+                MainWindow.AddWithNumber(2, Data.Text(entry.release, "size", "—"), false, ref row);
+                MainWindow.AddWithNumber(3, "Сиды: " + Data.Text(entry.release, "upload", "—"), true, ref row);
+                TextBlock content = MainWindow.Label(name, 14.0, false);
+                content.TextWrapping = TextWrapping.NoWrap;
+                content.TextTrimming = TextTrimming.CharacterEllipsis;
+                row.Children.Add(content);
+                Button button = this.owner.Button(name, entry.Open, null, false);
+                button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+                button.Background = new SolidColorBrush(Color.FromArgb(158, 19, 22, 27));
+                button.BorderBrush = new SolidColorBrush(Color.FromArgb(130, 53, 59, 67));
+                button.Content = row;
+                this.rows.Children.Add(button);
             }
 
             // If every release was filtered out, a placeholder row keeps the list from looking
@@ -338,7 +318,7 @@ public partial class MainWindow : Window, IComponentConnector
             return MainWindow.Selected(this.audio).Length == 0 || Regex.IsMatch(Data.Text(x, "audio_language", "") + " " + Data.ReleaseName(x), "\\bru\\b|рус|дубляж|дублирован", RegexOptions.IgnoreCase);
         }
 
-        internal void OnFilterChanged(object b, SelectionChangedEventArgs c)
+        internal void OnFilterChanged(object sender, SelectionChangedEventArgs e)
         {
             this.RenderReleases();
         }
@@ -351,16 +331,16 @@ public partial class MainWindow : Window, IComponentConnector
             // Both sources are requested at once. Each one appends its results and re-renders as
             // soon as it arrives, so the list fills progressively.
             await Task.WhenAll(
-                this.AddReleases("api/catalog/item?" + Data.Url(("id", Data.Text(this.movie, "catalog_id", ""))), MainWindow.z.lc.qc),
-                this.AddReleases("api/releases?" + Data.Url(("q", q), ("original", Data.Text(this.movie, "original", Data.Text(this.movie, "original_title", ""))), ("year", Data.Text(this.movie, "year", "")), ("type", Data.Text(this.movie, "type", ""))), MainWindow.z.lc.qd));
+                this.AddReleases("api/catalog/item?" + Data.Url(("id", Data.Text(this.movie, "catalog_id", ""))), Torrents),
+                this.AddReleases("api/releases?" + Data.Url(("q", q), ("original", Data.Text(this.movie, "original", Data.Text(this.movie, "original_title", ""))), ("year", Data.Text(this.movie, "year", "")), ("type", Data.Text(this.movie, "type", ""))), Torrents));
             if (!this.ct.IsCancellationRequested)
             {
-                if (this.releases.All(MainWindow.z.lc.qe))
+                if (this.releases.All(CannotBeShown))
                 {
                     // The broader catalogue search runs only after both direct lookups, and only
                     // when the collected releases meet the condition. It takes at most 12 items
                     // and keeps torrents only from the item whose key matches this movie.
-                    await this.AddReleases("api/catalog?" + Data.Url(("section", "search"), ("q", q), ("limit", "12"), ("revision", "26")), this.searchSelector ?? (this.searchSelector = this.SearchTorrents));
+                    await this.AddReleases("api/catalog?" + Data.Url(("section", "search"), ("q", q), ("limit", "12"), ("revision", "26")), this.SearchTorrents);
                 }
             }
 
@@ -368,7 +348,7 @@ public partial class MainWindow : Window, IComponentConnector
             {
                 // The status is not touched after cancellation, because the view may already
                 // belong to another title.
-                this.status.Text = (this.releases.Any(MainWindow.z.lc.qf) ? "Сиды — данные источника" : "Источники пока не вернули раздачи");
+                this.status.Text = (this.releases.Any(IsPlayable) ? "Сиды — данные источника" : "Источники пока не вернули раздачи");
             }
         }
 
@@ -376,21 +356,21 @@ public partial class MainWindow : Window, IComponentConnector
         {
             try
             {
-                JsonObject property = await this.owner.api.Get(path, this.ct);
+                JsonObject answer = await this.owner.api.Get(path, this.ct);
                 if (!this.ct.IsCancellationRequested)
                 {
-                    this.releases.AddRange(select(property));
+                    this.releases.AddRange(select(answer));
                     this.RenderReleases();
                 }
             }
-            catch (Exception ex2) when (ex2 is HttpRequestException || ex2 is OperationCanceledException || ex2 is IOException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException || ex is IOException)
             {
             }
         }
 
         internal IEnumerable<JsonObject> SearchTorrents(JsonObject response)
         {
-            return Data.Rows(Data.Rows(response, "items").FirstOrDefault(this.sameMovieFilter ?? (this.sameMovieFilter = this.IsSameMovie)), "torrents");
+            return Data.Rows(Data.Rows(response, "items").FirstOrDefault(this.IsSameMovie), "torrents");
         }
 
         internal bool IsSameMovie(JsonObject x)
@@ -411,10 +391,10 @@ public partial class MainWindow : Window, IComponentConnector
                 {
                     // The facts are filled again because Fill may have added fields to the movie.
                     this.FillFacts();
-                    BitmapImage bitmapImage = await this.owner.artwork.Image(Data.Text(this.movie, "background", ""), 1280, this.ct);
-                    if (!this.ct.IsCancellationRequested && bitmapImage != null)
+                    BitmapImage refreshed = await this.owner.artwork.Image(Data.Text(this.movie, "background", ""), 1280, this.ct);
+                    if (!this.ct.IsCancellationRequested && refreshed != null)
                     {
-                        this.backdrop.Source = bitmapImage;
+                        this.backdrop.Source = refreshed;
                     }
                 }
             }
@@ -427,11 +407,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public DetailsView details;
 
-        public Func<Task> prepareTask;
-
-        public ReleaseEntry()
-        {
-        }
 
         internal void Open()
         {
@@ -472,11 +447,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public bool restart;
 
-        public Func<Task> retryTask;
-
-        public PrepareView()
-        {
-        }
 
         internal void RemoveShade()
         {
@@ -545,11 +515,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public Playback item;
 
-        public Func<ValueTuple<JsonObject, int>, bool> isCurrentFilter;
-
-        public PlaybackExit()
-        {
-        }
 
         internal bool IsCurrent(ValueTuple<JsonObject, int> x)
         {
@@ -577,11 +542,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public PlaybackExit exit;
 
-        public Func<Task> beginTask;
-
-        public NextEpisode()
-        {
-        }
 
         internal void Start()
         {
@@ -590,12 +550,10 @@ public partial class MainWindow : Window, IComponentConnector
 
         internal Task Begin()
         {
-            MainWindow obj = this.exit.owner;
-            Playback next = this.next;
             // When the resume setting is "false", the next episode starts from 0 instead of the
             // carried position.
-            long value = ((Data.Text(this.exit.owner.settings, "resume", "") == "false") ? 0 : this.position);
-            return obj.BeginPlayback(next, value, default(CancellationToken));
+            long resume = ((Data.Text(this.exit.owner.settings, "resume", "") == "false") ? 0 : this.position);
+            return this.exit.owner.BeginPlayback(this.next, resume, default(CancellationToken));
         }
     }
 
@@ -605,9 +563,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public Playback item;
 
-        public PlaybackReturn()
-        {
-        }
 
         internal void ShowDetails()
         {
@@ -639,31 +594,18 @@ public partial class MainWindow : Window, IComponentConnector
 
         public Playback item;
 
-        public Action playingAction;
 
-        public Action pausedAction;
-
-        public Action errorAction;
-
-        public Action endedAction;
-
-        public Func<Task> dropTask;
-
-        public PlayerView()
-        {
-        }
-
-        internal void OnOverlayLoaded(object b, RoutedEventArgs c)
+        internal void OnOverlayLoaded(object sender, RoutedEventArgs e)
         {
             this.overlay.Focus();
         }
 
-        internal void OnMouseMove(object b, MouseEventArgs c)
+        internal void OnMouseMove(object sender, MouseEventArgs e)
         {
             this.owner.RevealControls();
         }
 
-        internal void OnOverlayMouseDown(object b, MouseButtonEventArgs e)
+        internal void OnOverlayMouseDown(object sender, MouseButtonEventArgs e)
         {
             // Only clicks on the bare overlay count, not clicks on controls inside it. Pause
             // happens only once a frame has shown, no inline episode is loading and this player is
@@ -693,14 +635,14 @@ public partial class MainWindow : Window, IComponentConnector
             // After the first frame, or during an inline episode load, only the small buffering
             // badge is shown. The full loading screen would hide the picture. For example, with
             // hasFrame false and 40%, loading is visible and the badge is collapsed.
-            bool flag = this.hasFrame || this.owner.inlineEpisodeLoading;
-            this.loading.Visibility = ((this.owner.playerBuffering && !flag) ? Visibility.Visible : Visibility.Collapsed);
-            this.buffering.Visibility = ((this.owner.playerBuffering && flag) ? Visibility.Visible : Visibility.Collapsed);
+            bool started = this.hasFrame || this.owner.inlineEpisodeLoading;
+            this.loading.Visibility = ((this.owner.playerBuffering && !started) ? Visibility.Visible : Visibility.Collapsed);
+            this.buffering.Visibility = ((this.owner.playerBuffering && started) ? Visibility.Visible : Visibility.Collapsed);
             // The cache percentage is clamped before it is shown. A value of 120 displays as 100
             // and a negative value as 0.
             this.loadingBar.Value = Math.Clamp(percent, 0.0, 100.0);
             this.loadingStatus.Text = $"Буферизация… {this.loadingBar.Value:0}%";
-            if (flag && this.owner.playerBuffering)
+            if (started && this.owner.playerBuffering)
             {
                 this.owner.SetInlineBuffer(percent);
             }
@@ -713,7 +655,7 @@ public partial class MainWindow : Window, IComponentConnector
             }
         }
 
-        internal void OnSeekStart(object b, MouseButtonEventArgs c)
+        internal void OnSeekStart(object sender, MouseButtonEventArgs e)
         {
             this.owner.changingSeek = true;
         }
@@ -722,7 +664,7 @@ public partial class MainWindow : Window, IComponentConnector
         /// The seek is applied only when the mouse is released. While dragging, changingSeek tells
         /// other code not to move the slider under the pointer.
         /// </summary>
-        internal void OnSeekEnd(object b, MouseButtonEventArgs c)
+        internal void OnSeekEnd(object sender, MouseButtonEventArgs e)
         {
             this.owner.changingSeek = false;
             if (this.current.IsSeekable)
@@ -731,7 +673,7 @@ public partial class MainWindow : Window, IComponentConnector
             }
         }
 
-        internal void OnSeekKeyUp(object b, KeyEventArgs e)
+        internal void OnSeekKeyUp(object sender, KeyEventArgs e)
         {
             // Arrow keys move the slider itself. The player follows only after the key is
             // released, and only for Left and Right.
@@ -780,7 +722,7 @@ public partial class MainWindow : Window, IComponentConnector
             this.owner.OpenPlayerEpisodes();
         }
 
-        internal void OnActivity(object b, EventArgs c)
+        internal void OnActivity(object sender, EventArgs e)
         {
             if (this.owner.player == this.current)
             {
@@ -788,7 +730,7 @@ public partial class MainWindow : Window, IComponentConnector
             }
         }
 
-        internal void OnAudioChanged(object b, SelectionChangedEventArgs c)
+        internal void OnAudioChanged(object sender, SelectionChangedEventArgs e)
         {
             // updatingTracks is set while the track list is being filled from code. Without it,
             // filling the list would switch the audio track. Ids that do not parse as ints are
@@ -799,18 +741,18 @@ public partial class MainWindow : Window, IComponentConnector
             }
         }
 
-        internal void OnVolumeChanged(object b, RoutedPropertyChangedEventArgs<double> c)
+        internal void OnVolumeChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             this.current.Volume = (int)this.volume.Value;
             // The volume is written to settings, so the next session starts at the same level.
             this.owner.settings["volume"] = this.current.Volume;
         }
 
-        internal void OnPlaying(object b, EventArgs c)
+        internal void OnPlaying(object sender, EventArgs e)
         {
             // LibVLC raises its events off the UI thread, so every handler posts to the Dispatcher
             // before it touches WPF elements.
-            this.owner.Dispatcher.BeginInvoke((Action)HandlePlaying);
+            this.owner.Dispatcher.BeginInvoke(HandlePlaying);
         }
 
         internal void HandlePlaying()
@@ -839,9 +781,9 @@ public partial class MainWindow : Window, IComponentConnector
             this.owner.FillAudio(this.current);
         }
 
-        internal void OnPaused(object b, EventArgs c)
+        internal void OnPaused(object sender, EventArgs e)
         {
-            this.owner.Dispatcher.BeginInvoke((Action)HandlePaused);
+            this.owner.Dispatcher.BeginInvoke(HandlePaused);
         }
 
         internal void HandlePaused()
@@ -853,9 +795,9 @@ public partial class MainWindow : Window, IComponentConnector
             }
         }
 
-        internal void OnBuffering(object b, MediaPlayerBufferingEventArgs e)
+        internal void OnBuffering(object sender, MediaPlayerBufferingEventArgs e)
         {
-            this.owner.Dispatcher.BeginInvoke((Action)(() =>
+            this.owner.Dispatcher.BeginInvoke(() =>
             {
                 // The same stale-player and episode-switch guard as in HandlePlaying applies to
                 // buffering updates.
@@ -863,12 +805,12 @@ public partial class MainWindow : Window, IComponentConnector
                 {
                     this.SetBuffer(e.Cache);
                 }
-            }));
+            });
         }
 
-        internal void OnError(object b, EventArgs c)
+        internal void OnError(object sender, EventArgs e)
         {
-            this.owner.Dispatcher.BeginInvoke(this.errorAction ?? (this.errorAction = HandleError));
+            this.owner.Dispatcher.BeginInvoke(HandleError);
         }
 
         internal void HandleError()
@@ -883,9 +825,9 @@ public partial class MainWindow : Window, IComponentConnector
             }
         }
 
-        internal void OnEnded(object b, EventArgs c)
+        internal void OnEnded(object sender, EventArgs e)
         {
-            this.owner.Dispatcher.BeginInvoke((Action)HandleEnded);
+            this.owner.Dispatcher.BeginInvoke(HandleEnded);
         }
 
         internal void HandleEnded()
@@ -918,7 +860,7 @@ public partial class MainWindow : Window, IComponentConnector
         {
             this.owner.SavePlayback(completed: false);
             this.owner.StopPlayer();
-            this.owner.Run(this.dropTask ?? (this.dropTask = DropTorrent));
+            this.owner.Run(DropTorrent);
             // Torrents with several files return to the episode list. A single file goes back to
             // the details page.
             if (this.item.Files.Length > 1)
@@ -943,9 +885,6 @@ public partial class MainWindow : Window, IComponentConnector
 
         public PlayerView view;
 
-        public BufferingUpdate()
-        {
-        }
 
         internal void Apply()
         {

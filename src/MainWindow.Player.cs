@@ -9,7 +9,7 @@ public partial class MainWindow
 {
     /// <summary>
     /// Back from the player or its loading screen: progress is saved, the player stops (leaving
-    /// fullscreen), and the card comes back, as the other version's PlayerView.Close does it.
+    /// fullscreen), and the card comes back, as PlayerView.Close does it.
     /// </summary>
     void RestoreWindow()
     {
@@ -57,35 +57,6 @@ public partial class MainWindow
         finally
         {
             if (episodeSwitch == cancel) episodeSwitch = null;
-        }
-    }
-
-    /// <summary>The other version's details page names its row cells' helper and its cells so.</summary>
-    static void hn(int column, string value, bool muted, ref az cells) => AddWithNumber(column, value, muted, ref cells.row);
-
-    private struct az
-    {
-        public Grid row;
-    }
-
-    /// <summary>The release rules that the other version's details page calls by these names.</summary>
-    private static class z
-    {
-        internal static class lc
-        {
-            /// <summary>Only a release with a usable info hash can be played.</summary>
-            internal static readonly Func<JsonObject, bool> pv = release => Data.TorrentHash(Data.Text(release, "magnet")).Length > 0;
-            /// <summary>The same torrent from several sources is one row.</summary>
-            internal static readonly Func<JsonObject, string> pw = release => Data.TorrentHash(Data.Text(release, "magnet"));
-            internal static readonly Func<IGrouping<string, JsonObject>, JsonObject> px = same => same.MaxBy(qb)!;
-            internal static readonly Func<JsonObject, bool> qa = release => !Data.IsCamOrTs(release);
-            internal static readonly Func<JsonObject, long> qb = release => Data.Number(release, "seeders");
-            /// <summary>Both the catalogue's item and the release search answer with "torrents".</summary>
-            internal static readonly Func<JsonObject, IEnumerable<JsonObject>> qc = answer => Data.Rows(answer, "torrents");
-            internal static readonly Func<JsonObject, IEnumerable<JsonObject>> qd = answer => Data.Rows(answer, "torrents");
-            /// <summary>The wider search runs when no collected release is one that is shown.</summary>
-            internal static readonly Func<JsonObject, bool> qe = release => !pv(release) || !qa(release);
-            internal static readonly Func<JsonObject, bool> qf = pv;
         }
     }
 }
