@@ -11,7 +11,7 @@ internal sealed class AdDelivery(LibraryState library)
     /// Shared with the rest of the client; the signed-in user and the ad endpoint are read from it
     /// on every call, so a user switch is seen at once.
     /// </summary>
-    private readonly LibraryState gl = library;
+    private readonly LibraryState library = library;
     /// <summary>
     /// Guards every read-modify-save of the per-user file, so Enqueue, Cache and Flush never
     /// overwrite each other's changes.
@@ -36,8 +36,8 @@ internal sealed class AdDelivery(LibraryState library)
     {
         // Owner is read before the sign-in check so the file matches the user the check passed
         // for.
-        string owner = gl.UserId;
-        if (!gl.SignedIn) return null;
+        string owner = library.UserId;
+        if (!library.SignedIn) return null;
         lock (storage)
         {
             JsonObject file = Data.Read(FileName(owner));
@@ -51,8 +51,8 @@ internal sealed class AdDelivery(LibraryState library)
 
     public Task Refresh(bool force = false)
     {
-        string owner = gl.UserId;
-        if (!gl.SignedIn) return Task.CompletedTask;
+        string owner = library.UserId;
+        if (!library.SignedIn) return Task.CompletedTask;
         lock (storage)
         {
             // Repeated calls within 30 seconds for the same user are skipped unless forced; a user
@@ -69,7 +69,7 @@ internal sealed class AdDelivery(LibraryState library)
                 using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(8));
                 // A failed or timed-out fetch is swallowed so the queued events are still flushed
                 // below.
-                JsonObject response = await gl.Advertising("ad-policy", new(), timeout.Token);
+                JsonObject response = await library.Advertising("ad-policy", new(), timeout.Token);
                 Cache(owner, response);
             }
             catch (Exception error) when (error is not OutOfMemoryException)
@@ -83,19 +83,19 @@ internal sealed class AdDelivery(LibraryState library)
     private void Cache(string owner, JsonObject policy)
     {
         // A response that arrives after the user switched is not written into the new user's file.
-        if (owner != gl.UserId) return;
+        if (owner != library.UserId) return;
         lock (storage)
         {
             JsonObject file = Data.Read(FileName(owner));
             file["policy"] = policy.DeepClone();
-            file["policyAt"] = (long)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            file["policyAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             Data.Save(FileName(owner), file);
         }
     }
 
     public Task Enqueue(string owner, string route, JsonObject body) => Task.Run(() =>
     {
-        if (owner != gl.UserId || !gl.SignedIn) return;
+        if (owner != library.UserId || !library.SignedIn) return;
         lock (storage)
         {
             JsonObject file = Data.Read(FileName(owner));
@@ -105,7 +105,7 @@ internal sealed class AdDelivery(LibraryState library)
             if (file["queue"] is null) file["queue"] = queue;
             queue.Add(new JsonObject {
                 ["id"] = Guid.NewGuid().ToString(), ["route"] = route,
-                ["body"] = body.DeepClone(), ["created"] = (long)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+                ["body"] = body.DeepClone(), ["created"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             });
             // Past the cap, all events of the oldest session leave together.
             while (queue.Count > 2048)
@@ -130,10 +130,10 @@ internal sealed class AdDelivery(LibraryState library)
         await network.WaitAsync();
         // Captured after taking the semaphore; the loop stops as soon as the user changes or signs
         // out.
-        string owner = gl.UserId;
+        string owner = library.UserId;
         try
         {
-            while (gl.SignedIn && owner == gl.UserId)
+            while (library.SignedIn && owner == library.UserId)
             {
                 JsonObject item;
                 lock (storage)
@@ -148,7 +148,7 @@ internal sealed class AdDelivery(LibraryState library)
                     - Data.Number(item, "created", 0L) < TimeSpan.FromDays(7).TotalMilliseconds)
                 {
                     using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(8));
-                    JsonObject response = await gl.Advertising(
+                    JsonObject response = await library.Advertising(
                         Data.Text(item, "route", ""), item["body"]!.AsObject(), timeout.Token);
                     // The server may piggyback a fresh policy on any event response.
                     if (response["policy"] is JsonObject policy) Cache(owner, policy);

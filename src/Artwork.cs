@@ -29,7 +29,7 @@ internal sealed class Artwork(FilmsApi api, JsonObject settings)
     private readonly Dictionary<string, JsonObject> details = new(StringComparer.Ordinal);
 
     /// <summary>The same server FilmsApi talks to (loopback in smoke account mode).</summary>
-    private Uri Server => new(api.ServerAddresses);
+    private Uri Server => new(api.ServerAddress);
 
     /// <summary>The "Резервный доступ к источникам" switch, read live from the settings.</summary>
     public bool PreferRelay => Data.Text(settings, "network_compat") == "true";

@@ -24,14 +24,14 @@ internal sealed class FilmsApi
         // public origin.
         client.BaseAddress = Data.SmokeAccountPort > 0
             ? new Uri($"http://127.0.0.1:{Data.SmokeAccountPort}/") : Origin;
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("DradeVel/0.1.10 Windows");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd($"DradeVel/{WindowsUpdate.CurrentVersion} Windows");
     }
 
     /// <summary>The server this client talks to: the public origin, or the local one in smoke account mode.</summary>
-    public string ServerAddresses => client.BaseAddress!.ToString();
+    public string ServerAddress => client.BaseAddress!.ToString();
 
     /// <summary>Whether this computer is on a network at all; without one the server is not the cause of a failure.</summary>
-    public string Ability => System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()
+    public string NetworkAvailability => System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()
         ? "Сеть подключена" : "Нет подключения к сети";
 
     public async Task<JsonObject> Get(string path, CancellationToken token)

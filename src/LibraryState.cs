@@ -144,7 +144,7 @@ internal sealed class LibraryState
             // The order value is never below the previous maximum plus one, so a new favorite
             // sorts first even if the clock goes back or two toggles fall in the same millisecond.
             order[key] = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                order.Select(x => x.Value is JsonValue value && value.TryGetValue(out long number) ? number : 0).DefaultIfEmpty().Max() + 1);
+                order.Select(x => x.Value is JsonValue stored && stored.TryGetValue(out long number) ? number : 0).DefaultIfEmpty().Max() + 1);
             FavoritesVersion++;
         }
         Data.Save(FileName, state);
@@ -321,7 +321,7 @@ internal sealed class LibraryState
         // A successful prior pass already copied this exact snapshot. Do not
         // resurrect a record that was since deleted from the account library.
         if (Data.Text(state, "guestImportId") == importId) return;
-        var pending = Ensure("guestImport");
+        var guestImport = Ensure("guestImport");
         var favoriteOrder = guest["favorite_order"] as JsonObject ?? new JsonObject();
         // Guest items are taken in favorite order, and keys without an order sort first as 0.
         foreach (var pair in guest["items"]!.AsObject().OrderBy(x => Data.Number(favoriteOrder, x.Key, 0)))
@@ -335,7 +335,7 @@ internal sealed class LibraryState
                     // Only a positive stored order becomes added_at; 0 means none was recorded.
                     if (order > 0) source["added_at"] = order;
                 }
-                pending[pair.Key] = MergeRecord(pair.Key, pending[pair.Key] as JsonObject, source).DeepClone();
+                guestImport[pair.Key] = MergeRecord(pair.Key, guestImport[pair.Key] as JsonObject, source).DeepClone();
             }
         }
         state["guestImportId"] = importId;
@@ -413,14 +413,14 @@ internal sealed class LibraryState
         {
             ["history"] = new JsonArray(History.Take(GuestSyncItemLimit).Select(x => new JsonObject
             {
-                ["title"] = Text((x["catalog_movie"] as JsonObject) ?? x),
+                ["title"] = CleanTitle((x["catalog_movie"] as JsonObject) ?? x),
                 ["viewed"] = Data.Number(x, "viewed", 0),
                 ["position"] = Data.Number(x, "position", 0),
                 ["duration"] = Data.Number(x, "duration", 0)
             }).ToArray()),
             ["favorites"] = new JsonArray(Favorites.Take(GuestSyncItemLimit).Select(x => new JsonObject
             {
-                ["title"] = Text(x),
+                ["title"] = CleanTitle(x),
                 ["year"] = Data.Text(x, "year"),
                 ["type"] = Data.Text(x, "type")
             }).ToArray())
@@ -481,6 +481,6 @@ internal sealed class LibraryState
     /// Control characters are removed before the 160-character cap, so stripped characters do not
     /// count against it.
     /// </summary>
-    internal static string Text(JsonObject row) =>
+    internal static string CleanTitle(JsonObject row) =>
         new(Data.Text(row, "title", "").Where(c => !char.IsControl(c)).Take(160).ToArray());
 }

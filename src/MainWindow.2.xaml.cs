@@ -158,17 +158,17 @@ public partial class MainWindow : Window
 
     void StartCategoryWarmup(string active)
     {
-        var first = CatalogPath("", "", 0);
+        var filterKey = CatalogPath("", "", 0);
         // Warm-up is skipped when the filter set is unchanged and the last run was under 5 minutes
         // ago. A filter change clears the warmed entries because their cache names no longer
         // match.
-        if (warmedFilters == first && DateTime.UtcNow - categoryWarmupAt < TimeSpan.FromMinutes(5)) return;
-        categoryWarmupAt = DateTime.UtcNow; warmedFilters = first; warmCatalog.Clear();
+        if (warmedFilters == filterKey && DateTime.UtcNow - categoryWarmupAt < TimeSpan.FromMinutes(5)) return;
+        categoryWarmupAt = DateTime.UtcNow; warmedFilters = filterKey; warmCatalog.Clear();
         categoryWarmup?.Cancel(); categoryWarmup?.Dispose(); categoryWarmup = new();
         var token = categoryWarmup.Token;
         // The active category is ordered first and then skipped in the loop, since LoadCatalog
         // fetches it itself.
-        var queue = new Queue<string>(Categories.OrderBy(x => x.Item1 == active ? 0 : 1).Select(x => x.Item1));
+        var queue = new Queue<string>(Categories.OrderBy(x => x.Id == active ? 0 : 1).Select(x => x.Id));
         Run(async () =>
         {
             while (queue.Count > 0 && !token.IsCancellationRequested)
@@ -244,9 +244,9 @@ public partial class MainWindow : Window
         catch (Exception error) when (error is not OperationCanceledException)
         {
             var content = new StackPanel { Width = 520, Margin = new Thickness(0, 70, 0, 0) };
-            Field(content, "Серверы", new TextBlock { Text = api.ServerAddresses, TextWrapping = TextWrapping.Wrap });
+            Field(content, "Серверы", new TextBlock { Text = api.ServerAddress, TextWrapping = TextWrapping.Wrap });
             Field(content, "Сетевое имя", new TextBlock { Text = ServerFinder.CurrentName(), TextWrapping = TextWrapping.Wrap });
-            Field(content, "Доступность", new TextBlock { Text = api.Ability, TextWrapping = TextWrapping.Wrap });
+            Field(content, "Доступность", new TextBlock { Text = api.NetworkAvailability, TextWrapping = TextWrapping.Wrap });
             content.Children.Add(SecondaryButton("Закрыть", Close));
             Page("Не удалось загрузить ленту", content, null, false, false);
             Status(error.Message);
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
 
     void ShowCatalogResponse(JsonObject result, Func<long, CancellationToken, Task<JsonObject>> fetchNext = null, string galleryKey = null)
     {
-        if (result["countries"] is JsonArray array) countries = array.OfType<JsonValue>().Select(x => x.ToString()).ToArray();
+        if (result["countries"] is JsonArray countryList) countries = countryList.OfType<JsonValue>().Select(x => x.ToString()).ToArray();
         ShowCards(Data.Rows(result, "items"), Data.Number(result, "total", 0), Data.Text(result, "date", ""), false,
             Data.Number(result, "nextOffset", -1), fetchNext, galleryKey);
     }
@@ -280,8 +280,8 @@ public partial class MainWindow : Window
         var cardByKey = new Dictionary<string, Button>(StringComparer.Ordinal);
         var movieByKey = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var selectedCard = "";
-        // The gallery class holds what this page shares with the other version of it (posters near
-        // the viewport, refreshing in place); it works on the same panels, cards and queues.
+        // The gallery object holds the poster loading near the viewport and the refresh in place for
+        // this page; it works on the same panels, cards and queues.
         var gallery = new CardGallery
         {
             owner = this, cards = cards, cardByKey = cardByKey, movieByKey = movieByKey, pendingArt = pendingArt,
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
         async Task RefreshKeepingView(JsonObject snapshot)
         {
             gallery.next = next;
-            await gallery.CatalogAsync(snapshot);
+            await gallery.ApplySnapshotAsync(snapshot);
             next = gallery.next;
         }
         async Task RefreshFavorites()
@@ -339,9 +339,7 @@ public partial class MainWindow : Window
         Action previous = isSearch ? SearchBack : section is "history" or "favorite" ? () => SelectSection("search") : null;
         var scroll = Scroll(body);
         CancellationToken ct = default;
-        double offset = 0;
         string restoreAnchor = "";
-        double restoreTop = 0;
         var suspendedVisible = new HashSet<string>(StringComparer.Ordinal);
         bool restoring = false;
         var requested = new HashSet<Image>();
@@ -382,8 +380,8 @@ public partial class MainWindow : Window
                     // example, 1150 px wide gives 4 cards per row, so 90 cards make 23 rows.
                     var byPixels = !restoring && scroll.ScrollableHeight > 0 &&
                         scroll.VerticalOffset > scroll.ScrollableHeight - 520;
-                    var byRows = Math.Max(1, (int)Math.Floor(scroll.ViewportWidth / 280));
-                    var rows = Math.Ceiling(cards.Children.Count / (double)byRows);
+                    var cardsPerRow = Math.Max(1, (int)Math.Floor(scroll.ViewportWidth / 280));
+                    var rows = Math.Ceiling(cards.Children.Count / (double)cardsPerRow);
                     var rowHeight = cards.Children.Count == 0 ? 0 : cards.ActualHeight / rows;
                     var remainingRows = Math.Max(0, rows - Math.Floor((scroll.VerticalOffset + scroll.ViewportHeight) / rowHeight));
                     if ((byPixels || remainingRows <= 12) && next >= 0 && fetchNext is not null && !loadingPage)
@@ -395,7 +393,7 @@ public partial class MainWindow : Window
                             // Drop the page if the view was cancelled or if another gallery now
                             // holds the cards panel while the fetch was running. Appending here
                             // would add cards to a panel nobody sees.
-                            if (ct.IsCancellationRequested || !ReferenceEquals(cards, (Panel)CardsPanel())) return;
+                            if (ct.IsCancellationRequested || !ReferenceEquals(cards, CardsPanel())) return;
                             // Take the set of keys before merging so that only cards that were
                             // already shown get their artwork refreshed. Duplicates inside the
                             // same page are only updated in place.
@@ -419,7 +417,7 @@ public partial class MainWindow : Window
                             }
                             // A missing or negative nextOffset leaves next unchanged. The
                             // pagination control then keeps the last known offset.
-                            if (BoundInt(snapshot["nextOffset"]) is { } moreOffset && moreOffset >= 0)
+                            if (IntOrNull(snapshot["nextOffset"]) is { } moreOffset && moreOffset >= 0)
                                 next = moreOffset;
                             if (appended)
                             {
@@ -444,7 +442,7 @@ public partial class MainWindow : Window
                                             }
                                             AddCards([movie]); appended = true;
                                         }
-                                        if (BoundInt(snapshot["nextOffset"]) is { } newer && newer >= 0)
+                                        if (IntOrNull(snapshot["nextOffset"]) is { } newer && newer >= 0)
                                             next = newer;
                                         if (!appended) return;
                                         RegisterGallery(); RequestVisibleArtwork();
@@ -588,19 +586,18 @@ public partial class MainWindow : Window
         // The list covers every year from 1880 to next year, plus any saved years outside that
         // range, with the newest first.
         var allYears=Enumerable.Range(1880,DateTime.Now.Year+2-1880).Concat(selected).Distinct().OrderDescending();
-        var checks=new List<CheckBox>();
-        foreach(var value in allYears)
+        foreach(var year in allYears)
         {
-            var year=value; var check=new CheckBox{Content=year.ToString(),IsChecked=selected.Contains(year),MinHeight=32,Margin=new(5,3,5,3)};
+            var check=new CheckBox{Content=year.ToString(),IsChecked=selected.Contains(year),MinHeight=32,Margin=new(5,3,5,3)};
             AutomationProperties.SetName(check,"Год "+year);
-            check.Checked+=(_,_)=>{selected.Add(year);Update();}; check.Unchecked+=(_,_)=>{selected.Remove(year);Update();}; checks.Add(check); yearPanel.Children.Add(check);
+            check.Checked+=(_,_)=>{selected.Add(year);Update();}; check.Unchecked+=(_,_)=>{selected.Remove(year);Update();}; yearPanel.Children.Add(check);
         }
         void Update()=>yearSummary.Text=selected.Count==0?"Любой год":"Выбрано "+selected.Count+" год(а/лет)";
         Update();
         var yearScroll=Scroll(yearPanel); yearScroll.MaxHeight=150; Field(content,"Годы",yearScroll);
         var actions=Row(); actions.Margin=new(0,14,0,0);
         var apply=Button("Применить",()=>{country=Selected(byCountry);genre=Selected(byGenre);sort=Selected(bySort);settings["sort_"+section]=sort;years=CatalogUi.Years(string.Join(",",selected));settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
-        var reset=Button("Сбросить",()=>{country=genre="";genre="0";sort=DefaultSort(section);settings["sort_"+section]=sort;years="";settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
+        var reset=Button("Сбросить",()=>{country="";genre="0";sort=DefaultSort(section);settings["sort_"+section]=sort;years="";settings["minimum_quality"]=720;SaveCatalogFilters();Run(LoadCatalog);},null,false);
         var close=Button("Закрыть",()=>{section="new";SetNavigation();LoadCatalog();},null,false);
         foreach(var button in new[]{apply,reset,close}){button.Width=122;button.HorizontalContentAlignment=HorizontalAlignment.Center;button.Margin=new(4,0,8,0);actions.Children.Add(button);}
         content.Children.Add(actions);

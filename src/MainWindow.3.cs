@@ -57,8 +57,8 @@ public partial class MainWindow : Window
                 // Keys already shown are skipped, so an overlapping page cannot create duplicate
                 // cards.
                 if (cardByKey.ContainsKey(key)) continue;
-                var row = Column(0);
-                var art = new Grid { Width = 162, Height = 224, Background = new ImageBrush(owner.stolenPoster) { Stretch = Stretch.UniformToFill } };
+                var content = Column(0);
+                var art = new Grid { Width = 162, Height = 224, Background = new ImageBrush(owner.placeholderPoster) { Stretch = Stretch.UniformToFill } };
                 var image = new Image { Stretch = Stretch.UniformToFill, Source = owner.artwork.CachedPoster(movie)! };
                 art.Children.Add(image);
                 // Every card is queued for artwork; Load picks from this list by how close each
@@ -76,18 +76,18 @@ public partial class MainWindow : Window
                 // missing setting counts as on.
                 if (Data.Text(owner.settings, "ratings", "true") == "true") Badge(rating, HorizontalAlignment.Right);
                 art.Clip = new RectangleGeometry(new Rect(0, 0, art.Width, art.Height), 8, 8);
-                row.Children.Add(art);
+                content.Children.Add(art);
                 var title = Label(Data.Text(movie, "title", "Без названия"), 14, false);
                 title.Margin = new Thickness(2, 7, 2, 0); title.Height = 36; title.VerticalAlignment = VerticalAlignment.Top; title.LineHeight = 18; title.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
                 title.TextTrimming = TextTrimming.CharacterEllipsis; title.Width = 158;
-                row.Children.Add(title);
+                content.Children.Add(title);
                 if (history) if (owner.library.Progress(movie) is { } state)
                 {
                     var progress = Label(EpisodeName(Data.Text(state, "file", ""), Data.Number(state, "index", 0)) + "  ·  " + Data.Clock(Data.Number(state, "position", 0)), 11, true);
                     progress.Width = 158; progress.Height = 17; progress.TextWrapping = TextWrapping.NoWrap; progress.TextTrimming = TextTrimming.CharacterEllipsis;
-                    row.Children.Add(progress);
+                    content.Children.Add(progress);
                 }
-                var button = owner.Button(Data.Text(movie, "title", ""), () => _ = owner.OpenFilmCard(movie), null, false); button.Padding = new Thickness(4); button.DataContext = movie; button.VerticalAlignment = VerticalAlignment.Top; button.Content = row; cards.Children.Add(button);
+                var button = owner.Button(Data.Text(movie, "title", ""), () => _ = owner.OpenFilmCard(movie), null, false); button.Padding = new Thickness(4); button.DataContext = movie; button.VerticalAlignment = VerticalAlignment.Top; button.Content = content; cards.Children.Add(button);
                 cardByKey[key] = button; movieByKey[key] = movie;
             }
         }
@@ -106,10 +106,10 @@ public partial class MainWindow : Window
             if (restoring || visit.IsCancellationRequested || scroll.ViewportHeight <= 0 || artInFlight >= artLimit) return;
             // Category warmup starts only when no loaded image on screen still lacks a poster or
             // holds a retryable placeholder, so visible posters are never competing with it.
-            if (!SmokeMode && owner.section != "search" && !pendingArt.Any(x => (x.Image.Source is null || (ReferenceEquals(x.Image.Source, owner.stolenPoster) && owner.artwork.CanRetry(x.Movie))) && x.Image.IsLoaded && x.Image.TranslatePoint(new(), scroll).Y < scroll.ViewportHeight && x.Image.TranslatePoint(new(), scroll).Y + x.Image.ActualHeight > 0)) owner.StartCategoryWarmup(owner.section);
+            if (!SmokeMode && owner.section != "search" && !pendingArt.Any(x => (x.Image.Source is null || (ReferenceEquals(x.Image.Source, owner.placeholderPoster) && owner.artwork.CanRetry(x.Movie))) && x.Image.IsLoaded && x.Image.TranslatePoint(new(), scroll).Y < scroll.ViewportHeight && x.Image.TranslatePoint(new(), scroll).Y + x.Image.ActualHeight > 0)) owner.StartCategoryWarmup(owner.section);
             // The screen center is the user's current attention point. Rank pending
             // images by that distance.
-            var visible = pendingArt.Where(x => (x.Image.Source is null || (ReferenceEquals(x.Image.Source, owner.stolenPoster) && owner.artwork.CanRetry(x.Movie))) && x.Image.IsLoaded && !requested.Contains(x.Image))
+            var visible = pendingArt.Where(x => (x.Image.Source is null || (ReferenceEquals(x.Image.Source, owner.placeholderPoster) && owner.artwork.CanRetry(x.Movie))) && x.Image.IsLoaded && !requested.Contains(x.Image))
                 .Select(x => (x.Movie, x.Image, Y: x.Image.TranslatePoint(new(), scroll).Y))
                 .Where(x => x.Y >= -224 && x.Y <= scroll.ViewportHeight * 3).OrderBy(x => Math.Abs(x.Y - scroll.ViewportHeight / 2))
                 .Take(artLimit - artInFlight).ToArray();
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
                     // counter from dropping below zero. A card left without a poster shows the
                     // placeholder until Artwork's retry pause ends; the image leaves the requested
                     // set, so a retry or a poster cleared by Remember is asked for again.
-                    if (!visit.IsCancellationRequested) item.Image.Source = image ?? owner.stolenPoster;
+                    if (!visit.IsCancellationRequested) item.Image.Source = image ?? owner.placeholderPoster;
                     if (image is null) owner.artwork.MarkFailure(item.Movie);
                     requested.Remove(item.Image);
                     artInFlight = Math.Max(0, artInFlight - 1);
@@ -189,8 +189,7 @@ public partial class MainWindow : Window
             // With no visible card, restoreAnchor becomes empty and restoreTop becomes 0, so Show
             // falls back to the raw offset.
             restoreAnchor = anchor.Key ?? ""; restoreTop = anchor.Y;
-            var registered = cardByKey.Where(x => x.Value.IsLoaded && x.Value.TranslatePoint(new(), scroll).Y is var y && y < scroll.ViewportHeight && y + x.Value.ActualHeight > 0).Select(x => x.Key).ToHashSet(StringComparer.Ordinal);
-            suspendedVisible = registered;
+            suspendedVisible = cardByKey.Where(x => x.Value.IsLoaded && x.Value.TranslatePoint(new(), scroll).Y is var y && y < scroll.ViewportHeight && y + x.Value.ActualHeight > 0).Select(x => x.Key).ToHashSet(StringComparer.Ordinal);
             // Only the posters nearest the viewport center keep their images, 48 on the light
             // profile and 96 otherwise; the rest are cleared to free memory and are refetched by
             // Load later.
@@ -238,7 +237,7 @@ public partial class MainWindow : Window
             // deep-cloned so the snapshot shares no nodes with the library, and a nextOffset of -1
             // marks that there are no further pages.
             var snapshot = new JsonObject { ["items"] = new JsonArray([.. (gallerySection == "favorite" ? owner.library.Favorites : owner.library.History.Select(x => x["catalog_movie"] as JsonObject ?? x)).Select(x => x!.DeepClone())]), ["nextOffset"] = -1 };
-            return CatalogAsync(snapshot);
+            return ApplySnapshotAsync(snapshot);
         }
     }
 }

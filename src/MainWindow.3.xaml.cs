@@ -22,18 +22,18 @@ public partial class MainWindow
         // output is gone before the preparation screen appears.
         StopPlayer();
         // Cancelling leaves for the card; the new page's token stops the warm-up and the preroll.
-        var early = Preparation("Подключение к пирам…", () => ShowDetails(item.Movie), true);
-        var early_gate = early.Host;
-        var early_status = early.Status;
-        var early_bar = early.Indicator;
-        var token = Page(Data.Text(item.Movie, "title"), early_gate, () => ShowDetails(item.Movie), false, true);
+        var preparation = Preparation("Подключение к пирам…", () => ShowDetails(item.Movie), true);
+        var preparationHost = preparation.Host;
+        var preparationStatus = preparation.Status;
+        var preparationBar = preparation.Indicator;
+        var token = Page(Data.Text(item.Movie, "title"), preparationHost, () => ShowDetails(item.Movie), false, true);
         // Linking the page token with the command token lets either leaving the page or a later
         // player command cancel preloading, the preroll and the wait before Play.
         using var operation = CancellationTokenSource.CreateLinkedTokenSource(token, commandToken);
         token = operation.Token;
         var advertising = new PrerollSession(library, (int)Data.Number(settings, "volume", 100));
         pendingPreroll = advertising;
-        var advertisements = advertising.Run(early_gate, item.Movie, item.Path, token);
+        var advertisements = advertising.Run(preparationHost, item.Movie, item.Path, token);
         try {
             // Preloading runs only when starting from the beginning and the file length is known;
             // a resumed title goes straight to VLC.
@@ -46,8 +46,8 @@ public partial class MainWindow
                     if (token.IsCancellationRequested) return;
                     // The bar shows a percentage of the preload target, so 16 MiB loaded of a 32
                     // MiB target gives 50.
-                    early_bar.Value = loaded * 100.0 / total;
-                    early_status.Text = $"{early_bar.Value:0}%  ·  {Data.Bytes(loaded)} / {Data.Bytes(total)}";
+                    preparationBar.Value = loaded * 100.0 / total;
+                    preparationStatus.Text = $"{preparationBar.Value:0}%  ·  {Data.Bytes(loaded)} / {Data.Bytes(total)}";
                 }, token); }
                 // A peer failure must not discard an otherwise loaded title; VLC owns the final read/error state.
                 catch (Exception exception) when (exception is System.Net.Http.HttpRequestException or IOException or OperationCanceledException) {}
@@ -113,12 +113,12 @@ public partial class MainWindow
 
         inlineBufferText = Label("Буферизация…", 14);
         inlineBufferBar = new ProgressBar { Minimum = 0, Maximum = 100, Height = 4, Margin = new(0, 7, 0, 0) };
-        var bufferText = Column();
-        bufferText.Children.Add(inlineBufferText); bufferText.Children.Add(inlineBufferBar);
+        var bufferPanel = Column();
+        bufferPanel.Children.Add(inlineBufferText); bufferPanel.Children.Add(inlineBufferBar);
         var buffering = new Border {
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false, Visibility = Visibility.Collapsed, Padding = new(18, 11, 18, 11), MinWidth = 300,
-            CornerRadius = new(11), Background = new SolidColorBrush(Color.FromArgb(235, 23, 30, 42)), Child = bufferText
+            CornerRadius = new(11), Background = new SolidColorBrush(Color.FromArgb(235, 23, 30, 42)), Child = bufferPanel
         };
         inlineBuffer = buffering;
         overlay.Children.Add(buffering);
@@ -147,9 +147,9 @@ public partial class MainWindow
         buttons.Children.Add(Button("Следующая серия", () => SwitchEpisode(1), "next"));
         // The episode list appears only for multi-file releases or for titles typed as series.
         if (item.Files.Length > 1 || Data.Text(item.Movie, "type") == "tv") {
-            var chosen = Button("Сезоны и серии", OpenPlayerEpisodes, "list");
-            buttons.Children.Add(chosen);
-            episodeChoices = new Popup { PlacementTarget = chosen, Placement = PlacementMode.Top, VerticalOffset = -8, StaysOpen = false, AllowsTransparency = true };
+            var episodesButton = Button("Сезоны и серии", OpenPlayerEpisodes, "list");
+            buttons.Children.Add(episodesButton);
+            episodeChoices = new Popup { PlacementTarget = episodesButton, Placement = PlacementMode.Top, VerticalOffset = -8, StaysOpen = false, AllowsTransparency = true };
             episodeChoices.Closed += (_, _) => RevealControls();
             overlay.Children.Add(episodeChoices);
         }
@@ -171,8 +171,8 @@ public partial class MainWindow
         AutomationProperties.SetName(audioChoices, "Звуковая дорожка"); AutomationProperties.SetName(volume, "Громкость");
         var view = new LibVLCSharp.WPF.VideoView { MediaPlayer = current, Content = overlay };
         playerView = view;
-        // The other version's player handlers hold what the ones below lack: the resume position,
-        // the preroll's content events and the autonext setting at the end.
+        // PlayerView's handlers add what the ones below lack: the resume position, the preroll's
+        // content events and the autonext setting at the end.
         var events = new PlayerView { owner = this, current = current, item = item, overlay = overlay, loading = loading, buffering = buffering, loadingBar = loadingBar, loadingStatus = loadingStatus, toggle = toggle, volume = volume };
         current.Playing += events.OnPlaying;
         current.EndReached += events.OnEnded;
@@ -219,8 +219,7 @@ public partial class MainWindow
         current.Play(media);
     }
     private static string PlaybackTitle(Playback item) {
-        var movie = Data.Text(item.Movie, "title");
-        return movie + (item.Files.Length > 1 || Data.Text(item.Movie, "type") == "tv" ? " · " + EpisodeName(item.Path, item.At + 1) : "");
+        return Data.Text(item.Movie, "title") + (item.Files.Length > 1 || Data.Text(item.Movie, "type") == "tv" ? " · " + EpisodeName(item.Path, item.At + 1) : "");
     }
     private void OpenPlayerEpisodes() {
         if (episodeChoices is not { } popup || playback is not { } item) return;

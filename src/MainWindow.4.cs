@@ -29,12 +29,12 @@ public partial class MainWindow : Window
 {
     private sealed partial class CardGallery
     {
-        internal async Task CatalogAsync(JsonObject snapshot)
+        internal async Task ApplySnapshotAsync(JsonObject snapshot)
         {
             // Only one snapshot is applied at a time, and none while a page load is running or the
-            // window is stopping. Non-short-circuit | still reads both flags, so a second snapshot
-            // arriving during the awaits below is dropped, not queued.
-            if (applyingSnapshot | loadingPage || owner.stopping) return;
+            // window is stopping. A second snapshot arriving during the awaits below is dropped, not
+            // queued.
+            if (applyingSnapshot || loadingPage || owner.stopping) return;
             applyingSnapshot = true;
             try
             {
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
                     : default;
                 // When the gallery is off screen, the saved offset is reused instead of the live
                 // scroll position.
-                var restoreTop = visible ? scroll.VerticalOffset : offset;
+                var scrollTop = visible ? scroll.VerticalOffset : offset;
                 var wantedKeys = items.Select(Data.MovieKey).ToHashSet(StringComparer.Ordinal);
                 foreach(var key in cardByKey.Keys.Where(k=>!wantedKeys.Contains(k)).ToArray())
                 {
@@ -121,8 +121,8 @@ public partial class MainWindow : Window
                     var merged=movie.DeepClone().AsObject();
                     // A snapshot with empty detail fields keeps the values already fetched for the
                     // card instead of blanking them.
-                    foreach(var fallback in new[]{"poster","background","overview","director","cast","runtime"})
-                        if (Data.Text(merged,fallback).Length==0&&existing[fallback]is {} value) merged[fallback]=value.DeepClone();
+                    foreach(var field in new[]{"poster","background","overview","director","cast","runtime"})
+                        if (Data.Text(merged,field).Length==0&&existing[field]is {} value) merged[field]=value.DeepClone();
                     // Cards are touched only when data really changed, to avoid needless
                     // re-layout. existing is cleared and refilled in place because other code
                     // holds this same object.
@@ -136,24 +136,24 @@ public partial class MainWindow : Window
                         art.Source = owner.artwork.CachedPoster(movie) ?? art.Source;
                         // A card showing the fallback poster gets its source cleared when the
                         // movie now has a poster, so it can be requested again.
-                        if (ReferenceEquals(art.Source,owner.stolenPoster)&&Data.Text(movie,"poster").Length>0) art.Source=null;
+                        if (ReferenceEquals(art.Source,owner.placeholderPoster)&&Data.Text(movie,"poster").Length>0) art.Source=null;
                         var tags=grid.Children.OfType<TextBlock>().ToArray();
                         string[] labels={Data.Text(movie,"year"),Data.Text(movie,"type")=="tv"?"Сериал":"Фильм",Data.Text(movie,"rating")};
                         // Tags are ordered year, type, rating; "0" or empty hides a tag, matching
                         // AddTag.
-                        for(int i=0;i<tags.Length;i++){tags[i].Text=labels[i];((UIElement)tags[i]).Visibility=labels[i].Length==0||labels[i]=="0"?Visibility.Collapsed:Visibility.Visible;}
+                        for(int i=0;i<tags.Length;i++){tags[i].Text=labels[i];tags[i].Visibility=labels[i].Length==0||labels[i]=="0"?Visibility.Collapsed:Visibility.Visible;}
                     }
                 }
                 Append(items);
                 for(int i=0;i<items.Count;i++)
                 {
-                    var button=cardByKey[Data.MovieKey(items[i])];var current=((Panel)cards).Children.IndexOf(button);
+                    var button=cardByKey[Data.MovieKey(items[i])];var current=cards.Children.IndexOf(button);
                     // Moves cards only where their index differs, so the panel ends in snapshot
                     // order with minimal changes.
-                    if(current!=i){((Panel)cards).Children.RemoveAt(current);((Panel)cards).Children.Insert(i,button);}
+                    if(current!=i){cards.Children.RemoveAt(current);cards.Children.Insert(i,button);}
                 }
                 // Queued poster requests for removed movies are discarded.
-                pendingArt.RemoveAll(request => !wantedKeys.Contains(Data.MovieKey(request.Item1)));
+                pendingArt.RemoveAll(request => !wantedKeys.Contains(Data.MovieKey(request.Movie)));
                 next = nextOffset;
                 retryNeeded = false;
                 pagination.Children.Clear();
@@ -164,10 +164,10 @@ public partial class MainWindow : Window
                     // Layout must run before TranslatePoint to measure the anchor's new position;
                     // the offset is then corrected by how far the anchor moved.
                     scroll.UpdateLayout();
-                    scroll.ScrollToVerticalOffset(restoreTop);
+                    scroll.ScrollToVerticalOffset(scrollTop);
                     // In saved lists scrolled to the very top, anchoring is skipped so the view
                     // stays at the top.
-                    if ((!saved || restoreTop > 1) && anchor.key != null && cardByKey.TryGetValue(anchor.key, out var anchorCard))
+                    if ((!saved || scrollTop > 1) && anchor.key != null && cardByKey.TryGetValue(anchor.key, out var anchorCard))
                         scroll.ScrollToVerticalOffset(scroll.VerticalOffset + anchorCard.TranslatePoint(new Point(), scroll).Y - anchor.top);
                     if (cardByKey.TryGetValue(focused, out var focusCard)) focusCard.Focus();
                     owner.Footer.Text = footer;
@@ -213,14 +213,14 @@ public partial class MainWindow : Window
                 var poster = await owner.artwork.Poster(movie, visit);
                 // A cancelled visit must not write into an image that may now belong to another
                 // page.
-                if (!visit.IsCancellationRequested) image.Source = poster ?? owner.stolenPoster;
+                if (!visit.IsCancellationRequested) image.Source = poster ?? owner.placeholderPoster;
             }
             catch (Exception exception) when (exception is IOException || exception is HttpRequestException || exception is OperationCanceledException)
             {
                 if (!visit.IsCancellationRequested)
                 {
                     owner.artwork.MarkFailure(movie);
-                    image.Source = owner.stolenPoster;
+                    image.Source = owner.placeholderPoster;
                 }
             }
             finally

@@ -64,8 +64,8 @@ public partial class MainWindow : Window {
             await Verify(() => {
                 var content = favoritesCards.Children.OfType<Button>().First().Content as StackPanel;
                 // A loaded poster is recognised only when the card's first image holds a
-                // BitmapImage that is not the placeholder in stolenPoster.
-                if (content is not null && ((Grid)content.Children[0]).Children[0] is Image image && image.Source is BitmapImage) return image.Source != stolenPoster;
+                // BitmapImage that is not the placeholder in placeholderPoster.
+                if (content is not null && ((Grid)content.Children[0]).Children[0] is Image image && image.Source is BitmapImage) return image.Source != placeholderPoster;
                 return false;
             });
             result["favoritePosterLoadedLive"] = true;
@@ -193,7 +193,7 @@ public partial class MainWindow : Window {
     /// <summary>
     /// When the startup video fails to load, the still image is shown in its place.
     /// </summary>
-    void RemoteLogo(object sender, ExceptionRoutedEventArgs args) {
+    void StartupVideoFailed(object sender, ExceptionRoutedEventArgs args) {
         StartupVideo.Visibility = Visibility.Collapsed;
         StartupStill.Visibility = Visibility.Visible;
     }

@@ -4,7 +4,6 @@ namespace DradeVel.Windows;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record Playback;
     /// <summary>
     /// ToString returns Label so menus and combo boxes display the label, not Id.
     /// </summary>

@@ -186,7 +186,7 @@ public partial class MainWindow
         shell.Children.Add(Scroll(detail));
         // The devices tab loads asynchronously into the same panel. When signed out it falls
         // through to the sign-in form, because that tab button is disabled.
-        if (signedIn && selected == "Устройства") { Page("Аккаунт", shell, signedIn ? ShowAccount : null); Run(() => LoadDevices(panel)); return; }
+        if (signedIn && selected == "Устройства") { Page("Аккаунт", shell, ShowAccount); Run(() => LoadDevices(panel)); return; }
         var title = Label(signedIn ? "Профиль" : "Вход в аккаунт", 24, false);
         title.FontWeight = FontWeights.SemiBold;
         panel.Children.Add(title);
@@ -283,18 +283,18 @@ public partial class MainWindow
                 var named = names.FirstOrDefault(item => Data.Text(item, "id") == id);
                 var fallback = Data.Text(device, "name");
                 var name = named is null ? fallback : Data.Text(named, "name", fallback);
-                bool current = Data.Text(device, "current") == "true", self = Data.Text(device, "master") == "true";
+                bool current = Data.Text(device, "current") == "true", isMaster = Data.Text(device, "master") == "true";
                 var row = new DockPanel { MinHeight = 44 };
                 var card = new System.Windows.Controls.Border { Background = Highlight, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 4, 0, 4), Padding = new Thickness(12, 5, 8, 5), Child = row };
-                if (master && !self)
+                if (master && !isMaster)
                 {
-                    var remove_ = Button("Удалить устройство", () => Run(() => LoadDevices(panel, Data.Text(device, "id"))), "trash", true);
-                    remove_.Width = remove_.Height = 40;
-                    remove_.Padding = new Thickness(4);
-                    remove_.Background = Surface;
-                    DockPanel.SetDock(remove_, Dock.Right);
-                    AutomationProperties.SetName(remove_, "Удалить " + name);
-                    row.Children.Add(remove_);
+                    var removeButton = Button("Удалить устройство", () => Run(() => LoadDevices(panel, Data.Text(device, "id"))), "trash", true);
+                    removeButton.Width = removeButton.Height = 40;
+                    removeButton.Padding = new Thickness(4);
+                    removeButton.Background = Surface;
+                    DockPanel.SetDock(removeButton, Dock.Right);
+                    AutomationProperties.SetName(removeButton, "Удалить " + name);
+                    row.Children.Add(removeButton);
                 }
                 if (named is not null)
                 {
@@ -306,7 +306,7 @@ public partial class MainWindow
                     row.Children.Add(edit);
                 }
                 var text = Column();
-                var title = Label(name + (self ? " · Мастер" : "") + (current ? " · Это устройство" : ""), 15, false);
+                var title = Label(name + (isMaster ? " · Мастер" : "") + (current ? " · Это устройство" : ""), 15, false);
                 title.TextWrapping = TextWrapping.Wrap;
                 text.Children.Add(title);
                 text.Children.Add(Label(fallback + (named is null ? "" : Data.Text(named, "online") == "true" ? " · В сети" : " · Не в сети"), 12, true));

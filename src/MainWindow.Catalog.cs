@@ -9,8 +9,8 @@ namespace DradeVel.Windows;
 public partial class MainWindow
 {
     /// <summary>
-    /// A catalogue card, drawn by the gallery's own card maker so both versions of the page show
-    /// the same card: poster grid first in the card's panel, then the title.
+    /// A catalogue card, drawn by the gallery's own card maker so it matches the gallery's cards:
+    /// poster grid first in the card's panel, then the title.
     /// </summary>
     Button FilmCard(JsonObject movie, Func<JsonObject, Task> open, bool history, Action removeHistory, JsonObject options, Action<Image> requestArt)
     {
@@ -18,7 +18,7 @@ public partial class MainWindow
         maker.Append([movie]);
         var card = (Button)maker.cards.Children[0];
         maker.cards.Children.Clear();
-        // The maker's card opens through OpenFilmCard, the one opener every caller passes.
+        // The card always opens through OpenFilmCard.
         UpdateSearchHighlight(card.Content as StackPanel, movie, options);
         if (history)
         {
@@ -48,7 +48,7 @@ public partial class MainWindow
     /// <summary>A history record carries the catalogue card it was watched from.</summary>
     static JsonObject? KnownMovie(JsonObject value) => value["catalog_movie"] as JsonObject;
 
-    static int? BoundInt(JsonNode? node) => int.TryParse(node?.ToString(), out int value) ? value : null;
+    static int? IntOrNull(JsonNode? node) => int.TryParse(node?.ToString(), out int value) ? value : null;
 
     /// <summary>The cards of the gallery on screen, or null when another page is shown.</summary>
     Panel? CardsPanel() => ContentHost.Content is ScrollViewer { Content: StackPanel body } && body.Children.Count > 0 ? body.Children[0] as WrapPanel : null;

@@ -183,7 +183,7 @@ public partial class MainWindow : Window
                     // The saved position is kept only when the progress belongs to this catalog
                     // id; otherwise 0 is stored. The file and index come from the progress, or the
                     // title plus ".mp4" and 0 when there is none.
-                    library.MarkProgress(movie, item, library.Progress(movie)?["position"] is JsonNode position &&
+                    library.MarkProgress(movie, item, library.Progress(movie)?["position"] is JsonNode &&
                                                      LibraryState.Normalize(Data.Text(movie, "catalog_id")) ==
                                                      LibraryState.Normalize(library.Progress(movie)?["catalog_id"]?.ToString() ?? "") ? Data.Number(library.Progress(movie)!, "position") : 0,
                                      library.Progress(movie)?["file"]?.ToString() ?? Data.Text(movie, "title") + ".mp4",
@@ -230,9 +230,9 @@ public partial class MainWindow : Window
         // render.
         Run(() => RefreshTorrents(movie, rows));
 
-        // The search for more releases and the backdrop are the other version's details class's
-        // work; it draws into detached copies, and this page redraws its own rows and facts once
-        // it is done. A release found by several sources is listed once.
+        // DetailsView searches for more releases and loads the backdrop; it draws into detached
+        // copies, and this page redraws its own rows and facts once it is done. A release found by
+        // several sources is listed once.
         async Task RefreshTorrents(JsonObject movie, StackPanel rows)
         {
             var details = new DetailsView
@@ -342,10 +342,10 @@ public partial class MainWindow : Window
     {
         // Choosing a file is forced when the caller asks for it, or when a series starts with no
         // saved progress.
-        bool episodes = choose || (progress is null && Data.Text(movie, "type") == "tv");
+        bool chooseEpisode = choose || (progress is null && Data.Text(movie, "type") == "tv");
         // The inline overlay is used only when the given host is still the visible page; otherwise
         // a full preparation page replaces the current view.
-        bool inline = episodes && host is not null && ContentHost.Content == host;
+        bool inline = chooseEpisode && host is not null && ContentHost.Content == host;
         using CancellationTokenSource operation = CancellationTokenSource.CreateLinkedTokenSource(viewCancellation!.Token);
         // Saved so Dismiss can restore the back action that the overlay's Cancel temporarily
         // replaces.
@@ -396,11 +396,11 @@ public partial class MainWindow : Window
         }
         else
         {
-            var shell = Preparation("Подключение к пирам…", Cancel, false);
-            panel = shell.Panel;
-            status = shell.Status;
-            indicator = shell.Indicator;
-            ct = Page(Data.Text(movie, "title"), shell.Host, Cancel, false, true);
+            var preparation = Preparation("Подключение к пирам…", Cancel, false);
+            panel = preparation.Panel;
+            status = preparation.Status;
+            indicator = preparation.Indicator;
+            ct = Page(Data.Text(movie, "title"), preparation.Host, Cancel, false, true);
         }
         try
         {
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
             Dismiss();
             // Shows the episode list instead of playing when the user must choose, or when a new
             // viewing has several files.
-            if (episodes || (progress is null && files.Length > 1)) ShowEpisodes(item);
+            if (chooseEpisode || (progress is null && files.Length > 1)) ShowEpisodes(item);
             else await BeginPlayback(item, restart || Data.Text(settings, "resume") == "false" || selected < 0 ? 0 : Data.Number(progress, "position"), default);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -456,9 +456,9 @@ public partial class MainWindow : Window
         {
             StackPanel bodyPanel = Column(0);
             bodyPanel.Margin = new Thickness(20, 10, 2, 8);
-            foreach ((JsonObject File, int At) in season)
+            foreach ((_, int at) in season)
             {
-                Playback next = item with { At = At };
+                Playback next = item with { At = at };
                 JsonObject? saved = library.Progress(item.Movie);
                 JsonObject? episodeProgress = saved?["episode_progress"]?[next.Index.ToString()] as JsonObject;
                 // A saved position counts only when it belongs to the same torrent hash; otherwise
@@ -466,10 +466,10 @@ public partial class MainWindow : Window
                 long position = Data.Text(saved, "hash") == item.Hash ? Data.Number(episodeProgress, "position") : 0;
                 // The fallback is the 1-based position in the list, so a file with no number in
                 // its name is labelled by its order.
-                string number = EpisodeName(next.Path, At + 1);
+                string episodeLabel = EpisodeName(next.Path, at + 1);
                 string fileName = Path.GetFileNameWithoutExtension(next.Path);
                 DockPanel content = new();
-                TextBlock episode = Label(season.Key == 0 ? number : $"Серия {Episode(next.Path, At + 1).Episode}", 14, true);
+                TextBlock episode = Label(season.Key == 0 ? episodeLabel : $"Серия {Episode(next.Path, at + 1).Episode}", 14, true);
                 episode.Width = 96;
                 episode.TextWrapping = TextWrapping.NoWrap;
                 DockPanel.SetDock(episode, Dock.Left);
@@ -482,7 +482,7 @@ public partial class MainWindow : Window
                 name.TextWrapping = TextWrapping.NoWrap;
                 name.TextTrimming = TextTrimming.CharacterEllipsis;
                 content.Children.Add(name);
-                Button row = Button($"{number} {fileName}", () => Run(() => BeginPlayback(next, position, default)), null, false);
+                Button row = Button($"{episodeLabel} {fileName}", () => Run(() => BeginPlayback(next, position, default)), null, false);
                 row.Content = content;
                 row.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                 bodyPanel.Children.Add(row);

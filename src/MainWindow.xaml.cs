@@ -133,7 +133,7 @@ public partial class MainWindow : Window
                     await Task.Delay(200);
                     // The queue should still hold events while the server is offline. After it
                     // comes back online, Flush sends them.
-                    result["queuedWhileNASUnavailable"] = Data.Read("advertising-" + library.UserId + ".json")["queue"] as JsonArray is { Count: > 0 };
+                    result["queuedWhileNASUnavailable"] = Data.Read("advertising-" + library.UserId + ".json")["queue"] is JsonArray { Count: > 0 };
                     await http.GetStringAsync(root + "/fixture-offline?on=0");
                     await library.Ads.Flush();
                 }

@@ -10,7 +10,7 @@ internal sealed class RemoteCommandTiming
 {
     readonly Func<long> wall, tick;
     readonly long receivedAt, receivedTick, pollRtt, startedAt, startedTick;
-    JsonObject? finished;
+    JsonObject? finalSnapshot;
 
     public RemoteCommandTiming(JsonObject command)
         : this(command, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), () => Environment.TickCount64) { }
@@ -30,7 +30,7 @@ internal sealed class RemoteCommandTiming
     /// <summary>The first finished snapshot is kept, so later reports repeat the same result.</summary>
     public JsonObject Snapshot(bool finished)
     {
-        if (this.finished is not null) return (JsonObject)this.finished.DeepClone();
+        if (finalSnapshot is not null) return (JsonObject)finalSnapshot.DeepClone();
         var result = new JsonObject
         {
             ["received_at_ms"] = receivedAt, ["started_at_ms"] = startedAt, ["poll_rtt_ms"] = pollRtt,
@@ -38,7 +38,7 @@ internal sealed class RemoteCommandTiming
         };
         if (!finished) return result;
         result["finished_at_ms"] = wall();
-        this.finished = result;
+        finalSnapshot = result;
         return (JsonObject)result.DeepClone();
     }
 

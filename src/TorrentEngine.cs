@@ -72,32 +72,32 @@ sealed class TorrentEngine : IDisposable
         }
         // Reads the engine's current settings and overwrites only the listed keys, so the engine
         // keeps its own values for every other key.
-        var settings2 = await Post("settings", new JsonObject { ["action"] = "get" }, ct)
+        var engineSettings = await Post("settings", new JsonObject { ["action"] = "get" }, ct)
             ?? new JsonObject();
         var cache = (int)Data.Number(settings, "cache", 128);
         var preload = (int)Data.Number(settings, "preload", 32);
         // Cache is given in megabytes and the engine takes bytes, so 128 becomes 134217728. The
         // long cast keeps large values from overflowing int.
-        settings2["CacheSize"] = (long)cache * 1048576;
+        engineSettings["CacheSize"] = (long)cache * 1048576;
         // The engine takes preload as a percentage of the cache. 32 of 128 MB gives 25, clamped to
         // 5..90. A cache setting of 0 throws DivideByZeroException here.
-        settings2["PreloadCache"] = Math.Clamp(preload * 100 / cache, 5, 90);
-        settings2["ConnectionsLimit"] = Data.Number(settings, "peers", 35);
-        settings2["DisableUpload"] = true;
-        settings2["DisableDHT"] = false;
-        settings2["DisablePEX"] = false;
-        settings2["RetrackersMode"] = 1;
-        settings2["TrackersListURL"] = "https://films.example/api/trackers";
+        engineSettings["PreloadCache"] = Math.Clamp(preload * 100 / cache, 5, 90);
+        engineSettings["ConnectionsLimit"] = Data.Number(settings, "peers", 35);
+        engineSettings["DisableUpload"] = true;
+        engineSettings["DisableDHT"] = false;
+        engineSettings["DisablePEX"] = false;
+        engineSettings["RetrackersMode"] = 1;
+        engineSettings["TrackersListURL"] = "https://films.example/api/trackers";
         await Post(
             "settings",
-            new JsonObject { ["action"] = "set", ["sets"] = settings2 },
+            new JsonObject { ["action"] = "set", ["sets"] = engineSettings },
             ct
         );
     }
 
     /// <summary>
-    /// Copies the merged engine once so a stale running process cannot keep an old
-    /// TorrServer.exe locked.
+    /// Copies the packaged engine into the working folder when it differs, so a stale running
+    /// process cannot keep an old TorrServer.exe locked.
     /// </summary>
     static string StageEngine(string workingDirectory)
     {
@@ -331,12 +331,12 @@ sealed class TorrentEngine : IDisposable
         }
     }
 
-    public string Stream(string hash, int file, string name)
+    public string Stream(string hash, int index, string path)
     {
         // Only the file name part of the path is used, escaped for the URL. The hash is already
         // checked to be 40 hex characters, so it needs no escaping.
-        return Address + "stream/" + Uri.EscapeDataString(Path.GetFileName(name))
-            + "?link=" + hash + "&index=" + file + "&play";
+        return Address + "stream/" + Uri.EscapeDataString(Path.GetFileName(path))
+            + "?link=" + hash + "&index=" + index + "&play";
     }
 
     public async Task Drop(string hash)
@@ -349,7 +349,7 @@ sealed class TorrentEngine : IDisposable
         }
         try
         {
-            _ = await Post(
+            await Post(
                 "torrents",
                 new JsonObject { ["action"] = "drop", ["hash"] = hash },
                 CancellationToken.None

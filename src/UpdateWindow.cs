@@ -186,9 +186,9 @@ sealed class UpdateWindow : Window
         description.Text = percent is { } value ? $"{text} · {value}%" : text;
         bar.Visibility = Visibility.Visible;
         bar.IsIndeterminate = percent is null;
-        if (percent is { } value2)
+        if (percent is { } percentValue)
         {
-            bar.Value = value2;
+            bar.Value = percentValue;
         }
         // The empty button row is hidden when no cancel button was added, so it does not leave
         // blank space under the bar.

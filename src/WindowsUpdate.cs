@@ -40,7 +40,7 @@ internal static class WindowsUpdate
             ? "Выпуск от " + day.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) : "";
         // The package address may be relative to the server that answered.
         return new Release(version, manifest.Text("label", version), date, manifest.Number("size"),
-            manifest.Text("sha256"), new Uri(new Uri(api.ServerAddresses), manifest.Text("url")).ToString());
+            manifest.Text("sha256"), new Uri(new Uri(api.ServerAddress), manifest.Text("url")).ToString());
     }
 
     public static async Task DownloadAndHandOff(Release release, IProgress<Stage> progress, CancellationToken ct)

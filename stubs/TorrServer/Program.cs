@@ -157,7 +157,7 @@ sealed class Torrent(string hash, string folder)
         {
             var length = new FileInfo(x.Full).Length;
             offset += length;
-            return (i + 1, (string?)x.Full, x.Path, offset - length, length);
+            return (i + 1, x.Full, x.Path, offset - length, length);
         }).ToArray();
         while (offset > piece * 1024)
         {

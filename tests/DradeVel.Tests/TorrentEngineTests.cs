@@ -94,14 +94,14 @@ public class TorrentEngineTests(EngineFixture fixture) : IClassFixture<EngineFix
         foreach (var (cache, preload, percent) in new[] { (64, 16, 25), (10, 20, 90), (128, 1, 5) })
         {
             await Engine.Start(new JsonObject { ["cache"] = cache, ["preload"] = preload, ["peers"] = 50 }, default);
-            var engine = await (await http.PostAsync(Base + "settings", new StringContent("{\"action\":\"get\"}",
+            var engineSettings = await (await http.PostAsync(Base + "settings", new StringContent("{\"action\":\"get\"}",
                 System.Text.Encoding.UTF8, "application/json"))).Content.ReadFromJsonAsync<JsonObject>();
-            Assert.Equal(cache * 1048576L, Data.Number(engine, "CacheSize"));
-            Assert.Equal(percent, Data.Number(engine, "PreloadCache"));
-            Assert.Equal(50, Data.Number(engine, "ConnectionsLimit"));
-            Assert.Equal("true", Data.Text(engine, "DisableUpload"));
+            Assert.Equal(cache * 1048576L, Data.Number(engineSettings, "CacheSize"));
+            Assert.Equal(percent, Data.Number(engineSettings, "PreloadCache"));
+            Assert.Equal(50, Data.Number(engineSettings, "ConnectionsLimit"));
+            Assert.Equal("true", Data.Text(engineSettings, "DisableUpload"));
             // A key the app does not set keeps the engine's own value.
-            Assert.Equal(95, Data.Number(engine, "ReaderReadAHead"));
+            Assert.Equal(95, Data.Number(engineSettings, "ReaderReadAHead"));
         }
         Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "engine", "TorrServer.exe")),
             File.ReadAllBytes(Path.Combine(Data.Root, "engine", "TorrServer.exe")));
