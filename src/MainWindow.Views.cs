@@ -33,11 +33,11 @@ public partial class MainWindow : Window, IComponentConnector
     {
         public HashSet<string> wanted;
 
-        internal bool IsNotWanted(ValueTuple<JsonObject, Image> pair)
+        internal bool IsNotWanted((JsonObject Movie, Image Image) pair)
         {
-            // The key is taken from the JSON half of the pair, and only pairs whose key is in the
+            // The key is taken from the movie half of the pair, and only pairs whose key is in the
             // wanted set are kept.
-            return !this.wanted.Contains(Data.MovieKey(pair.Item1));
+            return !this.wanted.Contains(Data.MovieKey(pair.Movie));
         }
     }
 
@@ -247,7 +247,7 @@ public partial class MainWindow : Window, IComponentConnector
                 // The quality is appended only when the name lacks it. "4K" also counts as
                 // present when the name contains "2160p". For example, "Film 2160p" with
                 // quality 4K stays unchanged, while "Film" becomes "Film · 4K".
-                if (quality.Length > 0 && quality != "—" && !name.Contains(quality, StringComparison.OrdinalIgnoreCase) && (!(quality == "4K") || !name.Contains("2160p", StringComparison.OrdinalIgnoreCase)))
+                if (quality.Length > 0 && quality != "—" && !name.Contains(quality, StringComparison.OrdinalIgnoreCase) && (quality != "4K" || !name.Contains("2160p", StringComparison.OrdinalIgnoreCase)))
                 {
                     name = name + " · " + quality;
                 }
@@ -516,9 +516,9 @@ public partial class MainWindow : Window, IComponentConnector
         public Playback item;
 
 
-        internal bool IsCurrent(ValueTuple<JsonObject, int> x)
+        internal bool IsCurrent((JsonObject File, int At) x)
         {
-            return x.Item2 == this.item.At;
+            return x.At == this.item.At;
         }
 
         internal void Close()
