@@ -185,7 +185,7 @@ public partial class MainWindow : Window, IComponentConnector
                 Data.Text(this.movie, "runtime", ""),
                 Data.Text(this.movie, "country", ""),
                 Data.Text(this.movie, "genres", "")
-            }.Where((string x) => x.Length > 0 && x != "0"));
+            }.Where(x => x.Length > 0 && x != "0"));
             this.director.Text = ((Data.Text(this.movie, "director", "").Length > 0) ? ("Режиссёр: " + Data.Text(this.movie, "director", "")) : "");
             this.cast.Text = ((Data.Text(this.movie, "cast", "").Length > 0) ? ("В ролях: " + Data.Text(this.movie, "cast", "")) : "");
             // Empty director or cast lines are collapsed, so they leave no blank gap.
