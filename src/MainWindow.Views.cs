@@ -212,7 +212,7 @@ public partial class MainWindow : Window, IComponentConnector
         }
 
         /// <summary>Only a release with a usable info hash can be played.</summary>
-        static bool IsPlayable(JsonObject release) => Data.TorrentHash(Data.Text(release, "magnet")).Length > 0;
+        static bool IsPlayable(JsonObject release) => Hash(release).Length > 0;
 
         /// <summary>The same torrent from several sources is one row.</summary>
         static string Hash(JsonObject release) => Data.TorrentHash(Data.Text(release, "magnet"));
